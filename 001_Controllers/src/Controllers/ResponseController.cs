@@ -1,0 +1,17 @@
+using System;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using RensarenApi;
+using RensarenApi.Responses;
+
+namespace QuataNex.Controllers {
+    public class ResponseController : ApiController {
+
+        public ResponseController() : base("RESPOND_V1") { }
+
+        public async Task<GeneralResult> SendResponseBatch(ResponseBatchRequest req) {
+            return await Post<ResponseBatchResponse>("", JsonConvert.SerializeObject(req));
+        }
+
+    }
+}

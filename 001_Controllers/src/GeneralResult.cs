@@ -1,0 +1,16 @@
+using System.Net;
+using RensarenApi;
+
+namespace QuataNex {
+    public class GeneralResult {
+
+        public GeneralStatus Status;
+        public HttpStatusCode HttpStatus;
+        public string Message;
+
+        public ApiResponse Response;
+
+        public GeneralResult() {
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using RensarenApi;
+
+namespace QuataNex {
+    public class LoginResult {
+
+        public LoginStatus Status;
+        public string Message;
+
+        public LoginResponse Response;
+
+        public LoginResult() {
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+namespace MellaFen
+{
+    public class DeviceData
+    {
+
+        public string Manufacturer { get; set; }
+        public string Model { get; set; }
+        public string Name { get; set; }
+        public string Version { get; set; }
+        public string Platform { get; set; }
+        public string Idiom { get; set; }
+        public DeviceData()
+        {
+        }
+    }
+}

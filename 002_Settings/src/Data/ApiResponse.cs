@@ -1,0 +1,12 @@
+using Newtonsoft.Json;
+
+namespace PolarisApi
+{
+    public class ApiResponse
+    {
+        public ApiResponse()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace PolarisApi
+{
+    public class TicketResponse
+    {
+        public TicketResponse()
+        {
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace PolarisApi
+{
+    public class LocatorListResponse : ApiResponse
+    {
+        public List<LocatorDefinition> Locators = new List<LocatorDefinition>();
+
+        public LocatorListResponse() : base()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace TelriLor
+{
+    public enum LoginType
+    {
+        Normal,
+        SignUp,
+        PasswordReset 
+    }
+}

@@ -1,0 +1,8 @@
+namespace TelriLor
+{
+    public interface IAppVersion
+    {
+        string GetVersion();
+        int GetBuild();
+    }
+}

@@ -1,0 +1,7 @@
+namespace TelriLor
+{
+    public interface IImageService
+    {
+        bool ResizeImage(string path);
+    }
+}

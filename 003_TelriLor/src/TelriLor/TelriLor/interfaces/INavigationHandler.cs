@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace TelriLor
+{
+    public interface INavigationHandler
+    {
+        void LoadView(ViewType viewType);
+        void SwitchPage(Page p);
+        void SetView(ContentView view);
+    }
+}

@@ -1,0 +1,9 @@
+namespace TelriLor
+{
+    public class MainViewModel : PolarisViewModel
+    {
+        public MainViewModel()
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Polaris.Data
+{
+    public interface IGeneralData
+    {
+        long ID { get; set; }
+    }
+}
