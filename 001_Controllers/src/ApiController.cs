@@ -4,7 +4,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using System.IO;
-using MellaFen;
+using PolarisApi;
 
 
 using Newtonsoft.Json;
@@ -181,7 +181,7 @@ namespace QuataNex
                 else
                 {
                     if (callback != null)
-                        callback(json, ApiStatus.Exception);
+                        callback(json, ApiStatus.ERR);
                 }
                 return null;
             });
@@ -269,7 +269,7 @@ namespace QuataNex
             ApiResult apires = JsonConvert.DeserializeObject<ApiResult>(json);
             if (apires == null)
                 return ret;
-            if (apires.Status == ApiStatus.Unauthorized)
+            if (apires.Status == ApiStatus.UNAUTHORIZED)
                 ret.Status = GeneralStatus.Unauthorized;
 
             if (apires.Status != ApiStatus.OK)

@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 
-using MellaFen;
+using PolarisApi;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -21,9 +21,9 @@ namespace QuataNex
         {
             if (File.Exists(file))
             {
-                return await Load<SettingsResp>(file);
+                return await Load<SettingsResponse>(file);
             }
-            return await Download<SettingsResp>(file, "settings");
+            return await Download<SettingsResponse>(file, "settings");
         }
 
         public async Task<GeneralResult> LoadOrFetchResponses(string file)

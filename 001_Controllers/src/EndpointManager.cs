@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using RensarenApi.Responses;
+using PolarisApi.Responses;
 using QuataNex.Controllers;
 
 namespace QuataNex {

@@ -1,5 +1,5 @@
 using System.Net;
-using RensarenApi;
+using PolarisApi;
 
 namespace QuataNex {
     public class GeneralResult {

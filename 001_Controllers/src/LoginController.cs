@@ -3,7 +3,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Text;
 using System.Collections.Generic;
-using MellaFen;
+using PolarisApi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -188,7 +188,7 @@ namespace QuataNex
                 else
                 {
                     ret.Status = LoginStatus.Exception;
-                    if (res.Status == ApiStatus.Exception)
+                    if (res.Status == ApiStatus.ERR)
                     {
                         var jsonerr = JObject.Parse(json);
                         ApiErrorResponse err = null;

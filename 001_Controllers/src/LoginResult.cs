@@ -1,4 +1,4 @@
-using RensarenApi;
+using PolarisApi;
 
 namespace QuataNex {
     public class LoginResult {

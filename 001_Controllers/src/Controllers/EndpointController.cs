@@ -3,8 +3,8 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using RensarenApi;
-using RensarenApi.Responses;
+using PolarisApi;
+using PolarisApi.Responses;
 
 namespace QuataNex.Controllers {
     public class EndpointController : ApiController {

@@ -1,8 +1,8 @@
 using System;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using RensarenApi;
-using RensarenApi.Responses;
+using PolarisApi;
+using PolarisApi.Responses;
 
 namespace QuataNex.Controllers {
     public class TicketsController : ApiController {

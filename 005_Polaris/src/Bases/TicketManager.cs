@@ -8,10 +8,8 @@ using Polaris.Originators;
 using Polaris.Database;
 using PolarisApi.Responses;
 using PolarisApi;
-using Polaris.Pages;
 using QuataNex.Controllers;
 using QuataNex;
-using Polaris.Screens;
 using PolarisApi.Attachments;
 using Polaris.Filters;
 
@@ -142,7 +140,7 @@ namespace Polaris
             Origins.Clear();
             DatabaseController dc = new DatabaseController();
             GeneralResult gr = await dc.LoadOrFetchOriginators(file);
-            if (gr.Status == GeneralStatus.Good) {
+            if (gr.Status == GeneralStatus.OK) {
                 ListResponse<OriginDefinition> r = (ListResponse<OriginDefinition>)gr.Response;
                 if (r != null) {
                     foreach(OriginDefinition o in r.Items) {
@@ -162,7 +160,7 @@ namespace Polaris
             try {
                 DatabaseController dc = new DatabaseController();
                 GeneralResult gr = await dc.LoadRoutes(file);
-                if (gr.Status == GeneralStatus.Good) {
+                if (gr.Status == GeneralStatus.OK) {
                     RouteResponse resp = (RouteResponse)gr.Response;
                     if (resp != null) {
                         Routes.Clear();
@@ -246,7 +244,7 @@ namespace Polaris
         /// <summary>
         /// All currently known settings for the user's company
         /// </summary>
-        public static SettingsResp Settings = null;
+        public static SettingsResponse Settings = null;
 
         /// <summary>
         /// Loads the settings for the current user/company
@@ -256,8 +254,8 @@ namespace Polaris
         {
             DatabaseController dc = new DatabaseController();
             GeneralResult gr = await dc.LoadOrFetchSettings(Polaris.GetPath(Paths.SettingsFile));
-            if (gr.Status == GeneralStatus.Good) {
-                Settings = (SettingsResp)gr.Response;
+            if (gr.Status == GeneralStatus.OK) {
+                Settings = (SettingsResponse)gr.Response;
             }
         }
 
@@ -423,7 +421,7 @@ namespace Polaris
             TicketsController tc = new TicketsController();
             GeneralResult gr = await tc.GetTicketIndices();
             if (gr != null) {
-                if (gr.Status == GeneralStatus.Good) {
+                if (gr.Status == GeneralStatus.OK) {
                     ListResponse<TicketIndexResponse> resp = (ListResponse<TicketIndexResponse>)gr.Response;
                     await TicketIndices.FlagAll();
                     Dictionary<int, int> pidx = new Dictionary<int, int>();
@@ -504,7 +502,7 @@ namespace Polaris
             try {
                 GeneralResult batchTickets = await tc.GetTicketBatch(br);
                 if (batchTickets != null) {
-                    if (batchTickets.Status == GeneralStatus.Good) {
+                    if (batchTickets.Status == GeneralStatus.OK) {
                         TicketBatchResponse bt = (TicketBatchResponse)batchTickets.Response;
                         if (bt != null) {
                             foreach (TicketBatchResponseItem bti in bt.Items) {
@@ -658,9 +656,9 @@ namespace Polaris
         {
             DatabaseController idc = new DatabaseController();
             GeneralResult ogr = await idc.LoadOrFetchOriginators(Polaris.GetPath(Paths.OriginatorFile));
-            if (ogr.Status != GeneralStatus.Good)
+            if (ogr.Status != GeneralStatus.OK)
                 return null;
-            if (ogr.Status == GeneralStatus.Good) {
+            if (ogr.Status == GeneralStatus.OK) {
                 ListResponse<OriginDefinition> defs = (ListResponse<OriginDefinition>)ogr.Response;
                 if (defs != null) {
                     foreach (OriginDefinition od in defs.Items) {
@@ -762,7 +760,7 @@ namespace Polaris
                     }
                     GeneralResult gr = await rc.SendResponseBatch(rbr);
                     if (gr != null) {
-                        if (gr.Status == GeneralStatus.Good) {
+                        if (gr.Status == GeneralStatus.OK) {
                             ResponseBatchResponse rbresp = (ResponseBatchResponse)gr.Response;
                             foreach (ResponseBatchResponseItem rbri in rbresp.Items) {
                                 foreach (ResponseResult rr in rbri.Results) {
@@ -827,7 +825,7 @@ namespace Polaris
             GeneralResult gr = await rc.SendResponseBatch(rbr);
             bool allsuccess = true;
             if (gr != null) {
-                if (gr.Status == GeneralStatus.Good) {
+                if (gr.Status == GeneralStatus.OK) {
                     ResponseBatchResponse resp = (ResponseBatchResponse)gr.Response;
 
                     foreach (ResponseBatchResponseItem item in resp.Items) {
@@ -878,7 +876,7 @@ namespace Polaris
             GeneralResult gr = await rc.SendResponseBatch(rbr);
             bool allsuccess = true;
             if (gr != null) {
-                if (gr.Status == GeneralStatus.Good) {
+                if (gr.Status == GeneralStatus.OK) {
                     ResponseBatchResponse resp = (ResponseBatchResponse)gr.Response;
 
                     foreach (ResponseBatchResponseItem item in resp.Items) {

@@ -1,7 +1,7 @@
 using System;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-namespace MellaFen
+namespace PolarisApi
 {
     public class DeviceData
     {
