@@ -421,7 +421,7 @@ namespace TelriLor
             Device.BeginInvokeOnMainThread(() =>
             {
                 EnableResponse = true;
-                App.SwitchPageModal(new ResponseResultPage(success ? ResponseResultView.Animations.Rerouted : ResponseResultView.Animations.RerouteDenied));
+                App.SwitchPageModal(new ResponseResultPage(success ? ResponseResultView.Animations.Routed : ResponseResultView.Animations.Error));
             });
         }
         private async Task Respond()
@@ -514,7 +514,7 @@ namespace TelriLor
             Device.BeginInvokeOnMainThread(() =>
             {
                 EnableResponse = true;
-                App.SwitchPageModal(new ResponseResultPage(success ? ResponseResultView.Animations.Complete : ResponseResultView.Animations.Denied));
+                App.SwitchPageModal(new ResponseResultPage(success ? ResponseResultView.Animations.Success : ResponseResultView.Animations.Queued));
             });
         }
 

@@ -1,5 +1,4 @@
 using System;
-using Polaris.Controllers;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

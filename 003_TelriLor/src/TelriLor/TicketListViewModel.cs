@@ -318,7 +318,7 @@ namespace TelriLor
                 var orgs = await new QuataNex.DatabaseController().FetchRoutes(App.GetPath(Polaris.Paths.RoutesFile));
 
                 //refresh our originators
-                var originators = await Polaris.TicketManager.LoadOriginators(App.GetPath(Polaris.Paths.OriginatorFile));
+                await Polaris.TicketManager.LoadOriginators(App.GetPath(Polaris.Paths.OriginatorFile));
 
                 //download tickets?
                 await App.DownloadMissingTickets();

@@ -2,15 +2,12 @@ using Microsoft.AppCenter;
 using Microsoft.AppCenter.Crashes;
 using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
-using RensarenApi;
-using RensarenApi.Attachments;
-using RensarenApi.Responses;
+using PolarisApi;
+using PolarisApi.Attachments;
+using PolarisApi.Responses;
 using QuataNex;
 using QuataNex.Controllers;
-using RensarenApiData;
-using TelriLor.LocatePage;
 using TelriLor.LoginPage;
-using TelriLor.Services;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -23,7 +20,7 @@ using Plugin.Permissions;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
-using Rensaren;
+using Polaris;
 
 namespace TelriLor
 {
@@ -38,9 +35,9 @@ namespace TelriLor
             InitializeComponent();
 
             // Using the new calls from Rensaren
-            Rensaren.Rensaren.OnGetPath += Rensaren_OnGetPath;
-            Rensaren.Rensaren.OnLog += Rensaren_OnLog;
-            Rensaren.Rensaren.OnLogError += Rensaren_OnLogError;
+            Polaris.Polaris.OnGetPath += Rensaren_OnGetPath;
+            Polaris.Polaris.OnLog += Rensaren_OnLog;
+            Polaris.Polaris.OnLogError += Rensaren_OnLogError;
 
             ApiController.Reauthorize += onReauthorize;
             EndpointController.Platform = DeviceInfo.Platform.ToString().ToUpper();
@@ -330,11 +327,11 @@ namespace TelriLor
             Crashes.ShouldProcessErrorReport = (ErrorReport report) => { return true; }; // this is the default implementation
             Crashes.SentErrorReport += (sender, e) =>
             {
-                Console.WriteLine(String.Format("Endpoint: {0}", ApiController.GetEndpoint()));
+                Console.WriteLine(String.Format("Endpoint: {0}", EndpointManager.GetLastEndpoint(ApiController.EndpointName)));
             };
             Crashes.FailedToSendErrorReport += (sender, e) =>
             {
-                Console.WriteLine(String.Format("Endpoint: {0}", ApiController.GetEndpoint()));
+                Console.WriteLine(String.Format("Endpoint: {0}", EndpointManager.GetLastEndpoint(ApiController.EndpointName)));
             };
 
             try
@@ -348,7 +345,7 @@ namespace TelriLor
             }
             catch (Exception ex)
             {
-                Rensaren.Rensaren.Log(ex, "AppCenter.Start threw an exception in App::Initialize; " + ex.Message);
+                Polaris.Polaris.Log(ex, "AppCenter.Start threw an exception in App::Initialize; " + ex.Message);
             }
         }
 
@@ -467,7 +464,7 @@ namespace TelriLor
                 GetDeviceInfo(),
                 AppInfo.VersionString, "STATUS", "LOCATE");
 
-            if (res.Status == LoginStatus.SUCCESS)
+            if (res.Status == LoginStatus.OK)
             {
                 LoginResponse loginresult = res.Response;
                 DatabaseController db = new DatabaseController();
@@ -787,7 +784,7 @@ namespace TelriLor
             }
             catch (Exception ex)
             {
-                Rensaren.Rensaren.Log(ex, "DownloadMissingTickets threw error:" + ex.Message);
+                Polaris.Polaris.Log(ex, "DownloadMissingTickets threw error:" + ex.Message);
             }
 
             return;
@@ -798,9 +795,9 @@ namespace TelriLor
             try
             {
                 var db = new DatabaseController();
-                await db.FetchRoutes(GetPath(Rensaren.Paths.RoutesFile));
+                await db.FetchRoutes(GetPath(Polaris.Paths.RoutesFile));
 
-                await TicketManager.LoadOriginators(GetPath(Rensaren.Paths.OriginatorFile));
+                await TicketManager.LoadOriginators(GetPath(Polaris.Paths.OriginatorFile));
 
                 // fix for incorrectly downloading tickets
                 await DownloadMissingTickets();
@@ -837,9 +834,9 @@ namespace TelriLor
             try
             {
                 var db = new DatabaseController();
-                var result = await db.FetchRoutes(GetPath(Rensaren.Paths.RoutesFile));
+                var result = await db.FetchRoutes(GetPath(Polaris.Paths.RoutesFile));
 
-                if (result.Status == GeneralStatus.SUCCESS)
+                if (result.Status == GeneralStatus.OK)
                 {
                     RouteResponse update = (RouteResponse)result.Response;
                     if (update != null)

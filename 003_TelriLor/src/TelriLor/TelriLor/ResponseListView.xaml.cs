@@ -1,9 +1,5 @@
 using Polaris.Data;
 using Polaris.Database;
-using Polaris.Pages;
-using Polaris.Validate;
-using TelriLor.Helpers;
-using TelriLor.Resources;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -11,8 +7,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using QuataNex;
 using CarouselView.FormsPlugin.Abstractions;
-using Polaris.Controls;
-using TelriLor.ViewsModels;
 using Telerik.XamarinForms.DataControls.ListView;
 using PolarisApi.Tickets;
 using System.Collections.ObjectModel;
@@ -120,10 +114,10 @@ namespace TelriLor
 
             var respResult = await new DatabaseController().LoadOrFetchResponses(App.GetPath(Paths.ResponseFile));
 
-            if (respResult.Status != GeneralStatus.Ok)
+            if (respResult.Status != GeneralStatus.OK)
                 return;
 
-            if (respResult.Status == GeneralStatus.Ok)
+            if (respResult.Status == GeneralStatus.OK)
             {
                 ResponseListResponse response = (ResponseListResponse)respResult.Response;
 

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using Plugin.Media;
 using PolarisApi.Attachments;
-using PolarisApi.Jobs;
 using PolarisApi.Responses;
 using Xamarin.Forms;
 

@@ -1,4 +1,3 @@
-using PolarisApiData;
 using Plugin.Media.Abstractions;
 using System;
 using System.Collections.Generic;

@@ -50,7 +50,7 @@ namespace TelriLor
 
             navapp.ItemsSource = navList;
 
-            string navStored = Settings.Get<string>("NavigationApp", "DEFAULT").Result;
+            string navStored = Settings.Get("NavigationApp", "DEFAULT").Result;
             if (navList.Contains(navStored))
             {
                 navapp.SelectedItem = navStored;
@@ -93,7 +93,7 @@ namespace TelriLor
                 }
             };
 
-            string storedgalattach = Settings.Get<string>("GalleryAttach", "MULTIPLE").Result;
+            string storedgalattach = Settings.Get("GalleryAttach", "MULTIPLE").Result;
             if (photoList.Contains(storedgalattach))
             {
                 photopicker.SelectedItem = storedgalattach;
@@ -123,8 +123,8 @@ namespace TelriLor
             Directory.CreateDirectory(App.GetPath(""));
 
             //preserve username and password
-            string username = Settings.Get<string>("Username", "").Result;
-            string password = Settings.Get<string>("Password", "").Result;
+            string username = Settings.Get("Username", "").Result;
+            string password = Settings.Get("Password", "").Result;
             
 
             //clear all settings

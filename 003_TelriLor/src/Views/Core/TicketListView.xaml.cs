@@ -1,5 +1,4 @@
 using Polaris;
-using TelriLor.Views.Popups;
 
 using System;
 using System.Threading.Tasks;

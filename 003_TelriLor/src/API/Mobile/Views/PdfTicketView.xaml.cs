@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
-using PolarisApi.Models;
 using PolarisApi.Tickets;
 using QuataNex;
-using TelriLor.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

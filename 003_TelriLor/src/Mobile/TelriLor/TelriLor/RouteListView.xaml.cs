@@ -1,6 +1,5 @@
 using PolarisApi;
 using QuataNex;
-using TelriLor.Models;
 using System;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
@@ -70,10 +69,10 @@ namespace TelriLor
 
             String file = App.GetPath(Polaris.Paths.RoutesFile);
             var final = await lodController.LoadOrFetchRoutes(file);
-            if (final.Status != GeneralStatus.SUCCESS) { return; }
+            if (final.Status != GeneralStatus.OK) { return; }
 
 
-            if (final.Status == GeneralStatus.SUCCESS)
+            if (final.Status == GeneralStatus.OK)
             {
                 var resp = final.Response as RouteResponse;
 

@@ -1,5 +1,4 @@
 using PolarisApi;
-using PolarisApiData;
 using QuataNex;
 using Polaris;
 using System;
@@ -261,7 +260,7 @@ namespace TelriLor.LoginPage
                 EndpointManager.Path = App.GetPath("endpoints.json");
             LoginController loginController = new LoginController();
             LoginResult result = await loginController.LoginUser(username, password, App.GetPlatform(), (installid == null ? "" : installid.Value.ToString()), GetDeviceInfo(), AppInfo.VersionString, "LOCATE");
-            if (result.Status == LoginStatus.Success)
+            if (result.Status == LoginStatus.OK)
             {
                 LoginResponse lr = result.Response;
                 DatabaseController db = new DatabaseController();
@@ -272,7 +271,7 @@ namespace TelriLor.LoginPage
                 else
                     routes = await db.FetchRoutes(App.GetPath(Paths.RoutesFile));
 
-                if (routes != null && routes.Status == GeneralStatus.Success)
+                if (routes != null && routes.Status == GeneralStatus.OK)
                 {
                     RouteResponse routeResponse = (RouteResponse)routes.Response;
                     if (routeResponse != null)
@@ -371,7 +370,7 @@ namespace TelriLor.LoginPage
         {
             LoginType login = (LoginType)obj;
 
-            if (login == LoginType.Login)
+            if (login == LoginType.Normal)
                 Task.Run(async () => { await Login(); });
         }
 

@@ -17,9 +17,9 @@ namespace TelriLor
         {
             this.InitializeComponent();
 
-            if (Polaris.TicketManager.CurrentTicket != null)
+            if (Polaris.TicketManager.CurrentTicket is PolarisApi.Tickets.LocateTicket ticket)
             {
-                this.SetContent(Polaris.TicketManager.CurrentTicket);
+                this.SetContent(ticket);
             }
         }
 

@@ -1,9 +1,6 @@
 using System;
 using System.Timers;
 using Microsoft.AppCenter.Crashes;
-using Polaris.Attributes;
-using Polaris.Models.Flex;
-using PolarisApiData.Models.Kiosk;
 using Xamarin.Forms;
 
 namespace TelriLor

@@ -1,5 +1,4 @@
 using PolarisApi;
-using PolarisApi.Synchronization;
 using PolarisApi.Tickets;
 using System;
 using System.Collections.Generic;
@@ -93,12 +92,12 @@ namespace TelriLor
             QuataNex.DatabaseController database = new QuataNex.DatabaseController();
             var fetchResponse = await database.LoadOrFetchRoutes(App.GetPath(Polaris.Paths.RoutesFile));
 
-            if (fetchResponse.Status != QuataNex.GeneralStatus.Success)
+            if (fetchResponse.Status != QuataNex.GeneralStatus.OK)
             {
                 return;
             }
 
-            if (fetchResponse.Status == QuataNex.GeneralStatus.Success)
+            if (fetchResponse.Status == QuataNex.GeneralStatus.OK)
             {
                 RouteResponse routeResponse = (RouteResponse)fetchResponse.Response;
 
