@@ -3,7 +3,6 @@
 namespace TelriLor.Droid {
     
     
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "12.3.0.26")]
     public partial class Resource {
         static Resource() {
             Android.Runtime.ResourceIdManager.UpdateIdValues();

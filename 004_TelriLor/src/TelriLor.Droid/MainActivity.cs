@@ -1,0 +1,31 @@
+using System.Linq;
+using Android.App;
+using Android.OS;
+using PolarisApi.Responses;
+using QuataNex;
+
+namespace TelriLor.Droid
+{
+    [Activity(Label = "Polaris", MainLauncher = true)]
+    public class MainActivity : global::Xamarin.Forms.Platform.Android.FormsAppCompatActivity
+    {
+        protected override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+
+            Xamarin.Essentials.Platform.Init(this, savedInstanceState);
+            global::Xamarin.Forms.Forms.Init(this, savedInstanceState);
+
+            // the server address(es) this device is pointed at, in place of the endpoint discovery
+            string servers = Intent.GetStringExtra("server");
+            if (!string.IsNullOrWhiteSpace(servers))
+            {
+                EndpointManager.er = new EndpointResponse();
+                EndpointManager.er.Endpoints[ApiController.EndpointName] = servers.Split(',').Select(s => new EndpointEntry { Url = s.Trim() }).ToList();
+                EndpointManager.endpointTracking.Clear();
+            }
+
+            LoadApplication(new App());
+        }
+    }
+}
