@@ -180,30 +180,28 @@ namespace Handset
             foreach (var n in Notifications)
                 sb.AppendLine("NOTIFICATION " + n);
             foreach (var r in Records.Skip(Math.Max(0, Records.Count - 5)))
-                sb.AppendLine((r.Kind == "Launcher" || r.Kind == "Map" ? "OPENED " : "RECORDED ") + r);
+                sb.AppendLine((r.Kind == "Launcher" || r.Kind == "Map" ? "OPENED " : "RECORDED ") + r.ToString().Split('\n')[0].TrimEnd());
             return sb.ToString();
         }
 
-        /// <summary>Waits until the app is idle: its UI thread and worker threads have nothing to do, no HTTP request is under
-        /// way, no busy indicator shows (unless the app waits for the user) and the screen stays the same.</summary>
+        /// <summary>Waits until the app is idle: nothing to do on its UI thread, no worker thread running its code, no HTTP
+        /// request under way, no busy indicator showing (unless it waits for the user), and the screen the same for a moment;
+        /// or, failing that, the screen the same for 3 seconds with the UI thread and the network quiet.</summary>
         public bool WaitIdle(TimeSpan timeout)
         {
             var until = DateTime.UtcNow + timeout;
+            var unchangedSince = DateTime.UtcNow;
             string last = null;
-            long done = -1;
-            int stable = 0, self = Thread.CurrentThread.IsThreadPoolThread ? 1 : 0;
+            int stable = 0;
             while (Running && DateTime.UtcNow < until)
             {
-                ThreadPool.GetAvailableThreads(out int free, out _);
-                ThreadPool.GetMaxThreads(out int max, out _);
-                long nowDone = ThreadPool.CompletedWorkItemCount;
-                bool quiet = ui.Idle && Volatile.Read(ref httpInFlight) <= 0 && ThreadPool.PendingWorkItemCount == 0
-                    && max - free <= self && nowDone == done;
-                done = nowDone;
-                string now = quiet ? Screen() : null;
-                quiet = quiet && (!now.Contains("    (busy)") || now.Contains("\nALERT ") || now.Contains("\nPERMISSION "));
-                stable = quiet && now == last ? stable + 1 : 0;
-                if (stable >= 3) return true;
+                bool quiet = ui.Idle && Volatile.Read(ref httpInFlight) <= 0;
+                string now = Screen();
+                if (now != last) unchangedSince = DateTime.UtcNow;
+                bool idle = quiet && UiThread.AppWorkers == 0 && ThreadPool.PendingWorkItemCount == 0
+                    && (!now.Contains("    (busy)") || now.Contains("\nALERT ") || now.Contains("\nPERMISSION "));
+                stable = idle && now == last ? stable + 1 : 0;
+                if (stable >= 3 || quiet && DateTime.UtcNow - unchangedSince > TimeSpan.FromSeconds(3)) return true;
                 last = now;
                 Thread.Sleep(50);
             }
@@ -240,7 +238,7 @@ namespace Handset
         public const string Help =
 @"tap N|TEXT            tap an element, toolbar item or list row
 type N|NAME TEXT      type into an entry (replaces its text)
-choose N|NAME ITEM    choose an item in a picker
+choose N ITEM         choose an item in a picker
 toggle N              flip a switch
 back                  the Android back key
 answer yes|no|BUTTON  answer the open alert
@@ -382,14 +380,15 @@ quit";
 
         string Permission(bool allow)
         {
-            (string Group, TaskCompletionSource<bool> Answer) request;
+            List<(string Group, TaskCompletionSource<bool> Answer)> answered;
             lock (permissionRequests)
             {
                 if (permissionRequests.Count == 0) throw new PhoneException("No permission is being asked for.");
-                request = permissionRequests[0];
-                permissionRequests.RemoveAt(0);
+                string group = permissionRequests[0].Group; // one dialog answers every request for the group
+                answered = permissionRequests.Where(r => r.Group == group).ToList();
+                permissionRequests.RemoveAll(r => r.Group == group);
             }
-            request.Answer.TrySetResult(allow);
+            foreach (var r in answered) r.Answer.TrySetResult(allow);
             return null;
         }
 

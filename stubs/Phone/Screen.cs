@@ -152,11 +152,11 @@ namespace Handset
 
         internal static string Address(WebView w)
         {
-            string uri = Prop<string>(w, "Uri");
-            if (!string.IsNullOrEmpty(uri)) return uri;
+            string uri = Prop<string>(w, "Uri"); // HybridWebView's page
             switch (w.Source)
             {
                 case UrlWebViewSource u: return u.Url;
+                case null when !string.IsNullOrEmpty(uri): return uri;
                 case HtmlWebViewSource h:
                     string text = Regex.Replace(Regex.Replace(h.Html ?? "", @"<(style|script)[^>]*>.*?</\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase), "<[^>]+>", "");
                     return "(page) " + System.Net.WebUtility.HtmlDecode(text).Trim();

@@ -15,6 +15,23 @@ namespace Handset
         readonly CancellationTokenSource stop = new CancellationTokenSource();
         int pending;
 
+        // Marks the work the app starts from its UI thread: the mark flows with its tasks and awaits, so the phone can count
+        // the worker threads busy with app code (a thread entering or leaving marked work is told through the handler).
+        static readonly AsyncLocal<object> appWork = new AsyncLocal<object>(WorkerSwitched);
+        static int appWorkers;
+        [ThreadStatic] static bool inApp;
+
+        /// <summary>Worker threads now running code the app started.</summary>
+        public static int AppWorkers => Volatile.Read(ref appWorkers);
+
+        static void WorkerSwitched(AsyncLocalValueChangedArgs<object> e)
+        {
+            bool now = e.CurrentValue != null && Thread.CurrentThread.IsThreadPoolThread;
+            if (now == inApp) return;
+            inApp = now;
+            Interlocked.Add(ref appWorkers, now ? 1 : -1);
+        }
+
         public UiThread(Action<Exception> crashed)
         {
             this.crashed = crashed;
@@ -78,6 +95,7 @@ namespace Handset
         void Loop()
         {
             SetSynchronizationContext(this);
+            appWork.Value = this;
             foreach (var work in queue.GetConsumingEnumerable())
             {
                 try { work(); }
