@@ -108,7 +108,7 @@ namespace Handset
             var type = e.GetType();
             string watermark = Prop<string>(e, "WatermarkText") ?? Prop<string>(e, "Watermark");
             var textProp = type.GetProperties().FirstOrDefault(p => p.Name == "Text" && p.PropertyType == typeof(string));
-            if (textProp != null && (watermark != null || type.Name.EndsWith("Entry") || type.Name.EndsWith("Editor")))
+            if (textProp != null && (watermark != null || e is Entry || type.Name.EndsWith("Entry") || type.Name.EndsWith("Editor")))
             {
                 string value = (string)textProp.GetValue(e) ?? "";
                 if (Prop<bool>(e, "IsPassword")) value = new string('*', value.Length);
