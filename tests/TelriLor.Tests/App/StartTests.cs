@@ -16,14 +16,14 @@ namespace TelriLor.Tests
             string data = Path.Combine(Path.GetTempPath(), "telrilor-phone-" + Guid.NewGuid().ToString("N"));
             using var phone = Phone.Launch(data, server.Url);
 
-            string screen = phone.WaitFor(s => s.Contains("PERMISSION"));
+            string screen = phone.WaitFor(s => s.Contains("\nPERMISSION "));
             Assert.Contains("=== PermissionsPage", screen);
             Assert.Contains("[ Request Permissions ]", screen);
 
             while (!screen.Contains("=== LoginPage"))
             {
                 phone.Do("allow");
-                screen = phone.WaitFor(s => s.Contains("PERMISSION") || s.Contains("=== LoginPage"));
+                screen = phone.WaitFor(s => s.Contains("\nPERMISSION ") || s.Contains("=== LoginPage"));
             }
 
             screen = phone.WaitFor(s => s.Contains("[ LOGIN ]"));
