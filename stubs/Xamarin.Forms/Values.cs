@@ -245,8 +245,6 @@ namespace Xamarin.Forms
 
         [Obsolete] public static T OnPlatform<T>(T iOS, T Android, T WinPhone) => Android;
 
-        static bool OnMain => FormsHost.Dispatcher == null || FormsHost.IsMainThread == null || FormsHost.IsMainThread();
-
         public static void BeginInvokeOnMainThread(Action action)
         {
             if (FormsHost.Dispatcher == null) action();
@@ -258,7 +256,7 @@ namespace Xamarin.Forms
 
         public static Task InvokeOnMainThreadAsync(Func<Task> funcTask)
         {
-            if (OnMain) return funcTask();
+            if (FormsHost.Dispatcher == null) return funcTask(); // posted even from the UI thread: runs after work posted before
             var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             FormsHost.Dispatcher(async () =>
             {
