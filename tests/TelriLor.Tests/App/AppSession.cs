@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using Polaris;
 using Handset;
 using Server;
 
@@ -16,6 +18,7 @@ namespace TelriLor.Tests
         public AppSession(ServerHost server = null)
         {
             Server = server ?? ServerHost.Start();
+            FreshProcess();
             Phone = Phone.Launch(Data, Server.Url);
         }
 
@@ -23,7 +26,16 @@ namespace TelriLor.Tests
         public Phone Relaunch(string servers = null)
         {
             Phone.Quit();
+            FreshProcess();
             return Phone = Phone.Launch(Data, servers ?? Server.Url);
+        }
+
+        // On a phone each launch is a new process: what an earlier run in this test process left in TicketManager's
+        // statics (its settings cache, the dead App's upload handler) must not be seen by the next one.
+        static void FreshProcess()
+        {
+            TicketManager.Settings = null;
+            typeof(TicketManager).GetField(nameof(TicketManager.UploadAttachment), BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         }
 
         /// <summary>Answers every permission request with allow until the login page shows.</summary>

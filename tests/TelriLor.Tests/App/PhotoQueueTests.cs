@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Polaris;
@@ -18,7 +17,7 @@ namespace TelriLor.Tests
         [Fact]
         public void APhotoTakenOfflineIsQueuedThenSentAndGalleryImagesAreAddedPerTheAttachMode()
         {
-            using var app = NewSession();
+            using var app = new AppSession();
             app.ToTicketList();
             OpenCameraTab(app, "2601010002");
             long ticketId = TicketManager.CurrentTicket.ID;
@@ -63,7 +62,7 @@ namespace TelriLor.Tests
             var server = ServerHost.Start();
             lock (server.State)
                 server.State.Settings.Values[server.State.Settings.Keys.IndexOf("ANDROID_FROMGALLERY_ONLYADMIN")] = "Y";
-            using var app = NewSession(server);
+            using var app = new AppSession(server);
             app.ToTicketList("alice", "alice123");
             string screen = OpenCameraTab(app, "2601010002");
             Assert.Contains("[ Take Photo ]", screen);
@@ -84,7 +83,7 @@ namespace TelriLor.Tests
         [Fact]
         public void TheQueuePageShowsQueuedResponsesAndPicturesAndSendsThemOnceTheServerIsReachable()
         {
-            using var app = NewSession();
+            using var app = new AppSession();
             app.ToTicketList();
             OpenCameraTab(app, "2601010002");
             app.Server.Stop();
@@ -121,7 +120,7 @@ namespace TelriLor.Tests
         [Fact]
         public void TheThreeMinuteCycleSendsTheQueueAndTheStatusLogin()
         {
-            using var app = NewSession();
+            using var app = new AppSession();
             app.ToTicketList();
             OpenCameraTab(app, "2601010002");
             app.Server.Stop();
@@ -135,15 +134,6 @@ namespace TelriLor.Tests
             WaitUntil(app.Server, s => s.Responses.Count(r => r.Success) == 1
                 && s.Logins.Any(l => l.Username == "bob" && l.InitiatedBy == "APP" && l.Reason == "STATUS" && l.Authenticated));
             Assert.Empty(TicketManager.GetQueuedResponses("LOCATE").Result);
-        }
-
-        // The phone's app runs in a fresh process: what the previous run in this test process left in TicketManager's statics
-        // (its settings cache, the dead App's upload handler) is gone.
-        static AppSession NewSession(ServerHost server = null)
-        {
-            TicketManager.Settings = null;
-            typeof(TicketManager).GetField(nameof(TicketManager.UploadAttachment), BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-            return new AppSession(server);
         }
 
         static string OpenCameraTab(AppSession app, string ticket)
