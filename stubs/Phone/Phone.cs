@@ -250,6 +250,7 @@ push message K=V ...  a Firebase data message (values may contain spaces)
 push notification TEXT  a Firebase notification message
 script N JSON         the web page in web view N sends JSON to the app
 link N URL            the user follows a link to URL in web view N
+swipe left|right      turn the page of the paged list (left = next)
 timer                 the app's timers fire (the 3-minute cycle)
 wait                  wait until the app is idle
 quit";
@@ -296,6 +297,18 @@ quit";
                     lock (FormsHost.Timers) timers = FormsHost.Timers.ToList();
                     ui.Invoke(() => { foreach (var t in timers) t.Fire(); return 0; }, true);
                     return timers.Count + " timer(s) fired.";
+                case "swipe":
+                    int step = Arg(1).ToLowerInvariant() == "left" ? 1 : -1;
+                    string none = ui.Invoke(() =>
+                    {
+                        var c = Display.Carousel(FormsHost.CurrentPage);
+                        if (c == null) return "There is nothing to swipe.";
+                        int p = c.Position + step, count = c.ItemsSource?.Cast<object>().Count() ?? 0;
+                        if (p >= 0 && p < count) c.Position = p;
+                        return null;
+                    }, true);
+                    if (none != null) throw new PhoneException(none);
+                    return null;
                 case "wait": return null;
                 case "help": return Help;
                 default: throw new PhoneException($"Unknown command '{verb}'. Commands:\n" + Help);

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using CarouselView.FormsPlugin.Abstractions;
 using Telerik.XamarinForms.Host;
 using Telerik.XamarinForms.Input;
 using Xamarin.Forms;
@@ -100,11 +101,13 @@ namespace Handset
                     {
                         var texts = new List<string>();
                         Texts(cell, texts);
-                        string row = string.Join(" | ", texts);
-                        Add(list, row, "Row: " + row, list, (cell as BindableObject)?.BindingContext);
+                        string row = string.Join(" | ", texts), colour = RowColour(cell);
+                        Add(list, row, "Row: " + row + (colour == null ? "" : "  (" + colour + ")"), list, (cell as BindableObject)?.BindingContext);
                     }
                     return true;
             }
+            if (e is CarouselViewControl c)
+                sb.AppendLine($"    page {c.Position + 1} of {c.ItemsSource?.Cast<object>().Count() ?? 0}");
             var type = e.GetType();
             string watermark = Prop<string>(e, "WatermarkText") ?? Prop<string>(e, "Watermark");
             var textProp = type.GetProperties().FirstOrDefault(p => p.Name == "Text" && p.PropertyType == typeof(string));
@@ -141,6 +144,17 @@ namespace Handset
             string text = e is Label l ? l.Text : e is Button b ? b.Text : null;
             if (!string.IsNullOrWhiteSpace(text)) texts.Add(text.Trim());
             else foreach (var c in FormsHost.Children(e)) Texts(c, texts);
+        }
+
+        internal static CarouselViewControl Carousel(object e) =>
+            e as CarouselViewControl ?? FormsHost.Children(e).Select(Carousel).FirstOrDefault(c => c != null);
+
+        // A list row's background: the first coloured element in it, as #RRGGBB.
+        static string RowColour(object e)
+        {
+            if (e is VisualElement v && v.BackgroundColor.A > 0)
+                return v.BackgroundColor.ToString().Remove(1, 2);
+            return FormsHost.Children(e).Select(RowColour).FirstOrDefault(c => c != null);
         }
 
         internal static List<string> PickerItems(Picker p)

@@ -330,7 +330,6 @@ namespace TelriLor
                     newTixRetrieved = await Polaris.TicketManager.DownloadTickets();
                 } while (newTixRetrieved > 0);
 
-                if (newtix > 0)
                 {
                     //need to force all of our visible pages to re-render
                     await Reload();

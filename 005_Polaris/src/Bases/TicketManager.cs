@@ -518,6 +518,7 @@ namespace Polaris
                                         await TicketIndices.Update(new TicketIndex() {
                                             Index = t.ID,
                                             Origin = bti.Origin,
+                                            Order = (await TicketIndices.Get(t.ID)).Order,
                                             Downloaded = true
                                         });
 

@@ -16,6 +16,7 @@ namespace TelriLor.Tests
         public AppSession(ServerHost server = null)
         {
             Server = server ?? ServerHost.Start();
+            Polaris.TicketManager.CurrentFilter = null; // the list filter the app keeps in a static: none in a new process
             Phone = Phone.Launch(Data, Server.Url);
         }
 
@@ -23,6 +24,7 @@ namespace TelriLor.Tests
         public Phone Relaunch(string servers = null)
         {
             Phone.Quit();
+            Polaris.TicketManager.CurrentFilter = null;
             return Phone = Phone.Launch(Data, servers ?? Server.Url);
         }
 

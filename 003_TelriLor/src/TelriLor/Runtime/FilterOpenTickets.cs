@@ -42,7 +42,7 @@ namespace TelriLor
         {
             try
             {
-                return await db.Table<TicketIndex>().Where(n => n.Downloaded == true && n.Responded == false).OrderBy(n => n.Order).Skip(page * perpage - 1).Take(perpage).ToListAsync();
+                return await db.Table<TicketIndex>().Where(n => n.Downloaded == true && n.Responded == false).OrderBy(n => n.Order).Skip(page * perpage).Take(perpage).ToListAsync();
             }
             catch (Exception e)
             {
@@ -56,7 +56,7 @@ namespace TelriLor
         {
             try
             {
-                var tidx = db.Table<TicketIndex>().Where(n => n.Downloaded == true && n.Responded == false).OrderBy(n => n.Order).Skip(page * perpage - 1).Take(perpage);
+                var tidx = db.Table<TicketIndex>().Where(n => n.Downloaded == true && n.Responded == false).OrderBy(n => n.Order).Skip(page * perpage).Take(perpage);
                 var ret = new List<ITicket>();
 
                 var tickets = await tidx.ToListAsync();

@@ -55,7 +55,7 @@ namespace TelriLor
                 var retlist = new List<TicketIndex>();
                 var tickets = await tidx.ToListAsync();
 
-                var startN = page * perpage - 1;
+                var startN = page * perpage + 1;
                 var idx = 0;
                 for(var i = 0; i < tickets.Count; i++)
                 {
@@ -144,7 +144,7 @@ namespace TelriLor
                 var retlist = new List<ITicket>();
                 var tickets = await tidx.ToListAsync();
 
-                var startN = page * perpage - 1;
+                var startN = page * perpage + 1;
                 var idx = 0;
                 for (var i = 0; i < tickets.Count; i++)
                 {

@@ -94,7 +94,7 @@ namespace Polaris.Database
             try
             {
                 await this.CreateTableIfNotExists();
-                return await db.Table<TicketIndex>().Where(n => n.Downloaded).OrderBy(n => n.Order).Skip(page * perpage - 1).Take(perpage).ToListAsync();
+                return await db.Table<TicketIndex>().Where(n => n.Downloaded).OrderBy(n => n.Order).Skip(page * perpage).Take(perpage).ToListAsync();
             } catch (Exception ex) {
                 Polaris.Log(ex, $"Could not get page ticket indices...");
             }

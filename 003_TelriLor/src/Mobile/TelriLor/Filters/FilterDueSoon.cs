@@ -75,7 +75,7 @@ namespace TelriLor
 
                 var retlist = new List<TicketIndex>();
                 var list = await tquery.ToListAsync();
-                var startN = (page * perpage) - 1;
+                var startN = (page * perpage) + 1;
                 int idx = 0;
                 for (int i = 0; i < list.Count; i++)
                 {
@@ -100,6 +100,7 @@ namespace TelriLor
                                 {
                                     break;
                                 }
+                                continue;
                             }
                         }
 
@@ -159,7 +160,7 @@ namespace TelriLor
 
                 var retlist = new List<ITicket>();
                 var list = await tquery.ToListAsync();
-                var startN = (page * perpage) - 1;
+                var startN = (page * perpage) + 1;
                 int idx = 0;
                 for (int i = 0; i < list.Count; i++)
                 {
@@ -184,6 +185,7 @@ namespace TelriLor
                                 {
                                     return Sort(retlist);
                                 }
+                                continue;
                             }
                         }
 

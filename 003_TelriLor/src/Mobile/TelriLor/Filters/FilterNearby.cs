@@ -46,7 +46,7 @@ namespace TelriLor
 
                 var retlist = new List<TicketIndex>();
                 var list = await tquery.ToListAsync();
-                var startN = (page * perpage) - 1;
+                var startN = (page * perpage) + 1;
                 int idx = 0;
                 for (int i = 0; i < list.Count; i++)
                 {
@@ -77,6 +77,7 @@ namespace TelriLor
                                 {
                                     break;
                                 }
+                                continue;
                             }
                         }
 
@@ -116,7 +117,7 @@ namespace TelriLor
 
                 var retlist = new List<ITicket>();
                 var list = await tquery.ToListAsync();
-                var startN = (page * perpage) - 1;
+                var startN = (page * perpage) + 1;
                 int idx = 0;
                 for (int i = 0; i < list.Count; i++)
                 {
@@ -147,6 +148,7 @@ namespace TelriLor
                                 {
                                     return Sort(retlist);
                                 }
+                                continue;
                             }
                         }
 

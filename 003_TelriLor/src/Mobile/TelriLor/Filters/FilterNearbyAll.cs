@@ -40,7 +40,7 @@ namespace TelriLor
         {
             try
             {
-                var tquery = db.Table<TicketIndex>().Where((n) => n.Downloaded == true && n.Responded == false).OrderBy(n => n.Order).Skip((page * perpage) - 1).Take(perpage);
+                var tquery = db.Table<TicketIndex>().Where((n) => n.Downloaded == true && n.Responded == false).OrderBy(n => n.Order).Skip(page * perpage).Take(perpage);
                 
                 return await tquery.ToListAsync();
             }
@@ -58,7 +58,7 @@ namespace TelriLor
             {
                 var loc = await LocationManager.GetLocation();
 
-                var tquery = db.Table<TicketIndex>().Where((n) => n.Downloaded == true && n.Responded == false).OrderBy(n => n.Order).Skip((page * perpage) - 1).Take(perpage);
+                var tquery = db.Table<TicketIndex>().Where((n) => n.Downloaded == true && n.Responded == false).OrderBy(n => n.Order).Skip(page * perpage).Take(perpage);
                 
                 var retlist = new List<ITicket>();
                 var list = await tquery.ToListAsync();

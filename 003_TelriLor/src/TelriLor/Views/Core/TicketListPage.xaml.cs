@@ -13,6 +13,7 @@ namespace TelriLor
         {
             InitializeComponent();
             BindingContext = new MainViewModel { NavigationHandler = this };
+            TicketManager.CurrentPage = this;
             Content = new TicketListView(downloadTickets);
             if (TicketManager.CurrentFilter != null)
             {
@@ -22,7 +23,6 @@ namespace TelriLor
             {
                 Title = "Tickets";
             }
-            TicketManager.CurrentPage = this;
         }
         public void UpdateTitle(int total)
         {
