@@ -59,11 +59,12 @@ namespace TelriLor.Tests
             using var app = new AppSession();
             app.ToTicketList();
             app.Phone.WaitFor(s => s.Contains("MU 2601010002"));
-            AddTicket(app.Server, 1013, "2601010099", "2", DateTime.Now.AddHours(3));
             lock (app.Server.State) app.Server.State.Find("LOCATE", 1003).Closed = true;
             app.Phone.Do("tap Refresh Tickets");
-            string screen = app.Phone.WaitFor(s => s.Contains("MU 2601010099") && !s.Contains("MU 2601010002"));
-            Assert.Contains("=== TicketListPage: 7 Tickets ===", screen);
+            app.Phone.WaitFor(s => s.Contains("6 Tickets") && !s.Contains("MU 2601010002"));
+            AddTicket(app.Server, 1013, "2601010099", "2", DateTime.Now.AddHours(3));
+            app.Phone.Do("tap Refresh Tickets");
+            app.Phone.WaitFor(s => s.Contains("7 Tickets") && s.Contains("MU 2601010099"));
         }
 
         [Fact]
