@@ -31,9 +31,10 @@ namespace TelriLor.Tests
         }
 
         // On a phone each launch is a new process: what an earlier run in this test process left in TicketManager's
-        // statics (its settings cache, the dead App's upload handler) must not be seen by the next one.
+        // statics (its settings cache, the list filter, the dead App's upload handler) must not be seen by the next one.
         static void FreshProcess()
         {
+            TicketManager.CurrentFilter = null;
             TicketManager.Settings = null;
             typeof(TicketManager).GetField(nameof(TicketManager.UploadAttachment), BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         }
