@@ -21,6 +21,7 @@ namespace TelriLor
 		{
 			//Clear login
 			await Settings.Set("LoggedIn", false);
+			(PreviousPage as UserSetup)?.Cancel();
 
 			App.SetPage(new TelriLor.LoginPage.LoginPage());
 			await Navigation.PopModalAsync();

@@ -191,9 +191,14 @@ namespace TelriLor
             if (response.Status != GeneralStatus.OK)
             {
                 await PushAndAwaitModal(new ConnectionError(this));
+                ct.ThrowIfCancellationRequested();
                 return await this.AttemptDownload(action);
             }
             return response;
+        }
+        public void Cancel()
+        {
+            cts.Cancel();
         }
         public async Task<bool> PushAndAwaitModal(ContentPage p)
         {
