@@ -89,7 +89,7 @@ namespace TelriLor.Tests
             Show(app, () => { var p = new RouteListPage(); chosen = p.WaitForResponse(); return p; });
             string screen = app.Phone.WaitFor(s => s.Contains("Row: R3"));
             Assert.Contains("Please select a route", screen);
-            Assert.Equal(new[] { "ALL ROUTES", "R1", "R2", "R3" }, Regex.Matches(screen, @"\] Row: (.+?)\r?\n").Select(m => m.Groups[1].Value));
+            Assert.Equal(new[] { "ALL ROUTES", "R1", "R2", "R3" }, Regex.Matches(screen, @"\] Row: (.+?)(  \(#\w+\))?\r?\n").Select(m => m.Groups[1].Value));
             app.Phone.Do("tap R2");
             Assert.True(chosen.Wait(TimeSpan.FromSeconds(10)));
             Assert.Equal("R2", chosen.Result);

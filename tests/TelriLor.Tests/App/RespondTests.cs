@@ -87,7 +87,7 @@ namespace TelriLor.Tests
             OpenRespondTab(app, "2601010003");
             app.Phone.Do("tap SELECT RESPONSE");
             screen = app.Phone.WaitFor(s => s.Contains("=== ResponseListPage") && s.Contains("Row: ALL RESPONSES"));
-            var rows = screen.Split('\n').Where(l => l.Contains("Row: ")).Select(l => l.Substring(l.IndexOf("Row: ") + 5).Trim()).ToArray();
+            var rows = screen.Split('\n').Where(l => l.Contains("Row: ")).Select(l => l.Substring(l.IndexOf("Row: ") + 5).Split("  (#")[0].Trim()).ToArray();
             Assert.Equal(new[] { "RECENT RESPONSES", "Ongoing - excavator contacted", "Marked", "ALL RESPONSES", "Marked" }, rows.Take(5));
             app.Phone.Do("tap Marked");
             screen = app.Phone.Do("type " + (int.Parse(Num(app.Phone.Screen(), "] Subcode")) + 1) + " 5");
