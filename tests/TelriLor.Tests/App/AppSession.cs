@@ -25,7 +25,7 @@ namespace TelriLor.Tests
         /// <summary>Quits the app and launches it again on the same phone (its data folder stays).</summary>
         public Phone Relaunch(string servers = null)
         {
-            Phone.Quit();
+            Quit();
             FreshProcess();
             return Phone = Phone.Launch(Data, servers ?? Server.Url);
         }
@@ -69,9 +69,17 @@ namespace TelriLor.Tests
             return Phone.WaitFor(s => s.Contains("=== TicketListPage"), TimeSpan.FromSeconds(60));
         }
 
+        // Android ends the app's process; here its threads live on in the test process, so the app is let finish what
+        // it is doing first (the next launch's start closes the databases it may still be using).
+        void Quit()
+        {
+            Phone.WaitIdle(TimeSpan.FromSeconds(10));
+            Phone.Quit();
+        }
+
         public void Dispose()
         {
-            Phone?.Quit();
+            if (Phone != null) Quit();
             Server.Dispose();
         }
     }
