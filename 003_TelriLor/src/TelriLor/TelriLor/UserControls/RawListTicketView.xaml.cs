@@ -16,7 +16,7 @@ namespace TelriLor
         {
             InitializeComponent();
 
-            if (TicketManager.CurrentTicket != null)
+            if (TicketManager.CurrentTicket is LocateTicket)
             {
                 this.SetContent((LocateTicket)TicketManager.CurrentTicket);
             }
