@@ -29,11 +29,11 @@ namespace TelriLor.Tests
         /// <summary>Answers every permission request with allow until the login page shows.</summary>
         public string AllowPermissions()
         {
-            string screen = Phone.WaitFor(s => s.Contains("PERMISSION") || s.Contains("=== LoginPage"));
+            string screen = Phone.WaitFor(s => s.Contains("\nPERMISSION ") || s.Contains("=== LoginPage"));
             while (!screen.Contains("=== LoginPage"))
             {
                 Phone.Do("allow");
-                screen = Phone.WaitFor(s => s.Contains("PERMISSION") || s.Contains("=== LoginPage"));
+                screen = Phone.WaitFor(s => s.Contains("\nPERMISSION ") || s.Contains("=== LoginPage"));
             }
             return Phone.WaitFor(s => s.Contains("[ LOGIN ]"));
         }
