@@ -18,6 +18,7 @@ namespace TelriLor.Tests
         public AppSession(ServerHost server = null)
         {
             Server = server ?? ServerHost.Start();
+            Xamarin.Essentials.Host.PhoneState.ClearPosition(); // a new phone: location off
             FreshProcess();
             Phone = Phone.Launch(Data, Server.Url);
         }
@@ -30,10 +31,12 @@ namespace TelriLor.Tests
             return Phone = Phone.Launch(Data, servers ?? Server.Url);
         }
 
-        // On a phone each launch is a new process: what an earlier run in this test process left in TicketManager's
-        // statics (its settings cache, the list filter, the dead App's upload handler) must not be seen by the next one.
+        // On a phone each launch is a new process: what an earlier run in this test process left in the app's
+        // statics (its settings cache, the list filter, the last location, the dead App's upload handler) must not be
+        // seen by the next one.
         static void FreshProcess()
         {
+            typeof(LocationManager).GetField("lastLocation", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             TicketManager.CurrentFilter = null;
             TicketManager.Settings = null;
             typeof(TicketManager).GetField(nameof(TicketManager.UploadAttachment), BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);

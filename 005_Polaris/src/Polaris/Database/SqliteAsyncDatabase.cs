@@ -17,15 +17,17 @@ namespace Polaris.Database
             db = new SQLiteAsyncConnection(Filename, storeDateTimeAsTicks: false);
         }
 
-        public async Task Close()
+        // sqlite-net keeps one connection a file for every SQLiteAsyncConnection on it: closing it here would pull it
+        // from under another instance still working on the same file, so an instance only lets go of it.
+        public Task Close()
         {
-            await db.CloseAsync().ConfigureAwait(false);
             Opened = false;
+            return Task.CompletedTask;
         }
 
         public void Dispose()
         {
-            Close().Wait();
+            Close();
         }
     }
 }
