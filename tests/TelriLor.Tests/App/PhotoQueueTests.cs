@@ -84,12 +84,7 @@ namespace TelriLor.Tests
         public void TheQueuePageShowsQueuedResponsesAndPicturesAndSendsThemOnceTheServerIsReachable()
         {
             using var app = new AppSession();
-            app.ToTicketList();
-            OpenCameraTab(app, "2601010002");
-            app.Server.Stop();
-            app.Phone.Do("tap Take Photo");
-            app.Phone.WaitFor(s => s.Contains("1 queued"));
-            var queued = QueueResponses(app.Server, 2);
+            var queued = QueueWhileDown(app, 2);
 
             app.Phone.Do("tap Menu");
             string screen = app.Phone.Do("tap Queue");
@@ -121,12 +116,7 @@ namespace TelriLor.Tests
         public void TheThreeMinuteCycleSendsTheQueueAndTheStatusLogin()
         {
             using var app = new AppSession();
-            app.ToTicketList();
-            OpenCameraTab(app, "2601010002");
-            app.Server.Stop();
-            app.Phone.Do("tap Take Photo");
-            app.Phone.WaitFor(s => s.Contains("1 queued"));
-            QueueResponses(app.Server, 1);
+            QueueWhileDown(app, 1);
             app.Server.Restart();
 
             app.Phone.Do("timer");
@@ -134,6 +124,17 @@ namespace TelriLor.Tests
             WaitUntil(app.Server, s => s.Responses.Count(r => r.Success) == 1
                 && s.Logins.Any(l => l.Username == "bob" && l.InitiatedBy == "APP" && l.Reason == "STATUS" && l.Authenticated));
             Assert.Empty(TicketManager.GetQueuedResponses("LOCATE").Result);
+        }
+
+        // With the server down, a photo is taken on a ticket and n responses are queued.
+        static LocateTicketResponse[] QueueWhileDown(AppSession app, int n)
+        {
+            app.ToTicketList();
+            OpenCameraTab(app, "2601010002");
+            app.Server.Stop();
+            app.Phone.Do("tap Take Photo");
+            app.Phone.WaitFor(s => s.Contains("1 queued"));
+            return QueueResponses(app.Server, n);
         }
 
         static string OpenCameraTab(AppSession app, string ticket)
