@@ -80,6 +80,21 @@ namespace TelriLor.Tests
             Phone.Quit();
         }
 
+        /// <summary>Opens the side menu and taps one of its buttons; returns the screen after it.</summary>
+        public string Menu(string button)
+        {
+            Phone.Do("tap Menu");
+            return Phone.Do("tap " + button);
+        }
+
+        /// <summary>From a ticket list: opens the ticket with that number and, when given, one of its tabs (e.g. "camera.png").</summary>
+        public string OpenTicket(string ticket, string tab = null)
+        {
+            Phone.Do("tap MU " + ticket);
+            string screen = Phone.WaitFor(s => s.Contains("=== TicketPage: MU " + ticket + " ===") && (tab == null || s.Contains("<" + tab + ">")));
+            return tab == null ? screen : Phone.Do("tap " + tab);
+        }
+
         public void Dispose()
         {
             if (Phone != null) Quit();

@@ -73,8 +73,7 @@ namespace TelriLor.Tests
                 Assert.Contains(app.Server.State.PushRegistrations, r => r.GetValueOrDefault("PushToken") == token);
 
             // the routes are the supervisor's to change: CONTINUE only opens the list
-            app.Phone.Do("tap Menu");
-            screen = app.Phone.Do("tap Routes");
+            screen = app.Menu("Routes");
             Assert.Contains("You must contact a supervisor to change routes.", screen);
             Assert.Contains("Picker: R1  < | R1 | R2 | R3> (disabled)", screen);
             Assert.Contains("Picker: R2  < | R1 | R2 | R3> (disabled)", screen);
@@ -117,8 +116,7 @@ namespace TelriLor.Tests
             using var app = new AppSession();
             app.ToTicketList("alice", "alice123");
             Assert.Contains("locators.json", Files(app));
-            app.Phone.Do("tap Menu");
-            app.Phone.Do("tap Logout");
+            app.Menu("Logout");
             string screen = app.Phone.WaitFor(s => s.Contains("[ Clear Data ]"));
 
             screen = app.Phone.Do("tap Clear Data");

@@ -44,11 +44,9 @@ namespace TelriLor.Tests
             Uploads(app.Server, 3);
 
             // SINGLE (Settings): one image, the one picked
-            app.Phone.Do("tap Menu");
-            string settings = app.Phone.Do("tap Settings");
+            string settings = app.Menu("Settings");
             app.Phone.Do("choose " + Regex.Match(settings, @"\[(\d+)\] Picker: \w+  <SINGLE").Groups[1].Value + " SINGLE");
-            app.Phone.Do("tap Menu");
-            app.Phone.Do("tap Tickets");
+            app.Menu("Tickets");
             OpenCameraTab(app, "2601010002");
             app.Phone.Do("tap From Gallery");
             app.Phone.WaitFor(s => s.Contains("4 pictures attached"));
@@ -86,8 +84,7 @@ namespace TelriLor.Tests
             using var app = new AppSession();
             var queued = QueueWhileDown(app, 2);
 
-            app.Phone.Do("tap Menu");
-            string screen = app.Phone.Do("tap Queue");
+            string screen = app.Menu("Queue");
             screen = app.Phone.WaitFor(s => s.Contains("2 responses queued"));
             Assert.Contains(queued[0].Ticket, screen);
             Assert.Contains(queued[1].Description, screen);
@@ -139,9 +136,7 @@ namespace TelriLor.Tests
 
         static string OpenCameraTab(AppSession app, string ticket)
         {
-            app.Phone.Do("tap " + ticket);
-            app.Phone.WaitFor(s => s.Contains("=== TicketPage: MU " + ticket));
-            app.Phone.Do("tap camera.png");
+            app.OpenTicket(ticket, "camera.png");
             return app.Phone.WaitFor(s => s.Contains("[ Take Photo ]"));
         }
 

@@ -17,9 +17,7 @@ namespace TelriLor.Tests
         /// <summary>From the ticket list: opens the ticket with that number and its respond tab.</summary>
         static string OpenRespondTab(AppSession app, string ticket)
         {
-            app.Phone.Do("tap MU " + ticket);
-            app.Phone.WaitFor(s => s.Contains("=== TicketPage: MU " + ticket) && s.Contains("<respond.png>"));
-            app.Phone.Do("tap respond.png");
+            app.OpenTicket(ticket, "respond.png");
             return app.Phone.WaitFor(s => s.Contains("[ RESPOND ]"));
         }
 

@@ -18,12 +18,6 @@ namespace TelriLor.Tests
 
         static int Rows(string screen) => Regex.Matches(screen, @"\] Row: ").Count;
 
-        static string Menu(AppSession app, string item)
-        {
-            app.Phone.Do("tap Menu");
-            return app.Phone.Do("tap " + item);
-        }
-
         [Fact]
         public void SettingsShowAndStoreTheChoicesALaterListPagesByTheNewNumberAndSwitchEndpointMovesOn()
         {
@@ -36,7 +30,7 @@ namespace TelriLor.Tests
             app.Phone.Do("tap CONTINUE");
             app.Phone.WaitFor(s => s.Contains("=== TicketListPage") && Rows(s) > 10, Long);
 
-            string screen = Menu(app, "Settings");
+            string screen = app.Menu("Settings");
             Assert.Contains("=== SettingsPage: Settings ===", screen);
             foreach (string shown in new[] { "Picker: 25  <10 | 25 | 50 | 100>", "Picker: DEFAULT  <DEFAULT | GOOGLE | WAZE>",
                 "Picker: MULTIPLE  <SINGLE | MULTIPLE>", "Version: 1.0", "Endpoint: " + app.Server.Url })
@@ -47,7 +41,7 @@ namespace TelriLor.Tests
             Assert.Equal(new[] { "10", "GOOGLE", "SINGLE" },
                 new[] { "TicketsPerPage", "NavigationApp", "GalleryAttach" }.Select(k => Settings.Get(k).Result));
 
-            Menu(app, "Tickets");
+            app.Menu("Tickets");
             screen = app.Phone.WaitFor(s => s.Contains("=== TicketListPage") && Rows(s) > 0, Long);
             Assert.InRange(Rows(app.Phone.Do("wait")), 1, 10);
 
@@ -55,7 +49,7 @@ namespace TelriLor.Tests
             app.Relaunch(app.Server.Url + "," + Second);
             screen = app.Phone.WaitFor(s => s.Contains("=== TicketListPage") && Rows(s) > 0, Long);
             Assert.InRange(Rows(app.Phone.Do("wait")), 1, 10);
-            screen = Menu(app, "Settings");
+            screen = app.Menu("Settings");
             Assert.Contains("Picker: 10  <", screen);
             Assert.Contains("Picker: GOOGLE  <", screen);
             Assert.Contains("Picker: SINGLE  <", screen);
@@ -71,7 +65,7 @@ namespace TelriLor.Tests
             app.ToTicketList("alice", "alice123");
             string folder = App.GetPath("");
             Assert.NotEmpty(Directory.GetFiles(folder));
-            Menu(app, "Settings");
+            app.Menu("Settings");
 
             string screen = app.Phone.Do("tap Troubleshoot");
             Assert.Contains("=== LoginPage", screen);
@@ -88,7 +82,7 @@ namespace TelriLor.Tests
             app.ToTicketList("alice", "alice123");
             string token = ApiController.Token;
 
-            string screen = Menu(app, "Logout");
+            string screen = app.Menu("Logout");
             Assert.Contains("=== LoginPage", screen);
             Assert.Contains("[ LOGIN ]", screen);
             lock (app.Server.State)
@@ -119,7 +113,7 @@ namespace TelriLor.Tests
             Assert.Contains("NOTIFICATION New ticket: Ticket 1009 is yours", screen);
             Assert.Contains("NOTIFICATION Polaris Notification: Routes changed", screen);
 
-            Menu(app, "Logout");
+            app.Menu("Logout");
             app.Phone.Do("push message polaris_title=Late polaris_text=logged out");
             Assert.Equal(2, app.Phone.Notifications.Count);
         }

@@ -12,12 +12,6 @@ namespace TelriLor.Tests
         // Ticket 2601010002 (ID 1003, member XYZ01, org XYZ, priority 2, due 3 hours before the server started: "NormalNow").
         const string Late = "2601010002";
 
-        static string OpenTicket(AppSession app, string ticket)
-        {
-            app.Phone.Do("tap " + ticket);
-            return app.Phone.WaitFor(s => s.Contains("=== TicketPage: MU " + ticket + " ==="));
-        }
-
         static T Named<T>(Element root, params string[] path) where T : class
         {
             object e = root;
@@ -35,7 +29,7 @@ namespace TelriLor.Tests
             using var app = new AppSession();
             app.ToTicketList();
 
-            string screen = OpenTicket(app, Late);
+            string screen = app.OpenTicket(Late);
             Assert.Contains("Due By Date:", screen);
             Assert.Contains("410 ELGIN ST", screen);
             var (header, text, visible) = app.Phone.OnUi(() =>
@@ -53,7 +47,7 @@ namespace TelriLor.Tests
             Assert.DoesNotContain("Due By Date:", screen);
 
             app.Phone.Do("back");
-            screen = OpenTicket(app, "2601010003");
+            screen = app.OpenTicket("2601010003");
             Assert.Contains("LOCATE REQUEST 2601010003 REV 00 EMERGENCY", screen);
             Assert.DoesNotContain("Due By Date:", screen);
             string html = app.Phone.OnUi(() => ((HtmlWebViewSource)Named<WebView>(app.Phone.CurrentPage, "rawView", "webView").Source).Html);
@@ -70,7 +64,7 @@ namespace TelriLor.Tests
             app.Phone.Do("back");
             app.Phone.WaitFor(s => s.Contains("=== TicketListPage"));
 
-            string screen = OpenTicket(app, Late);
+            string screen = app.OpenTicket(Late);
             Assert.Contains("410 ELGIN ST", screen);
             Assert.Null(app.Phone.Crash);
         }
@@ -80,7 +74,7 @@ namespace TelriLor.Tests
         {
             using var app = new AppSession();
             app.ToTicketList();
-            OpenTicket(app, Late);
+            app.OpenTicket(Late);
 
             string screen = app.Phone.Do("tap calendar.png");
             // the server's HistoryURL is {SERVER}history?db={DB}&ticket={TICKET}&member={MEMBER}&org={ORG}; the app asks for https
@@ -93,20 +87,18 @@ namespace TelriLor.Tests
         {
             using var app = new AppSession();
             app.ToTicketList();
-            OpenTicket(app, Late);
+            app.OpenTicket(Late);
 
             string screen = app.Phone.Do("tap globe.png");
             Assert.Contains("MobileMapV4.aspx?db=DEMO&origin=Locate&ticket=1003", screen);
             app.Phone.Do("script 2 {\"type\":\"navigation\",\"data\":{\"latitude\":\"29.7441\",\"longitude\":\"-95.379\"}}");
             app.Phone.WaitFor(s => s.Contains("OPENED Map: 29.7441,-95.379"));
 
-            app.Phone.Do("tap Menu");
-            app.Phone.Do("tap Settings");
+            app.Menu("Settings");
             app.Phone.Do("choose 5 WAZE");
-            app.Phone.Do("tap Menu");
-            app.Phone.Do("tap Tickets");
+            app.Menu("Tickets");
             app.Phone.WaitFor(s => s.Contains("=== TicketListPage"));
-            OpenTicket(app, Late);
+            app.OpenTicket(Late);
             app.Phone.Do("tap globe.png");
             app.Phone.Do("script 2 {\"type\":\"navigation\",\"data\":{\"latitude\":\"29.7441\",\"longitude\":\"-95.379\"}}");
             app.Phone.WaitFor(s => s.Contains("OPENED Launcher: https://www.waze.com/ul?ll=29.7441%2C-95.379"));
@@ -119,8 +111,7 @@ namespace TelriLor.Tests
             using var app = new AppSession();
             app.ToTicketList();
             app.Phone.Do("gps 29.76 -95.36");
-            app.Phone.Do("tap Menu");
-            app.Phone.Do("tap Maps");
+            app.Menu("Maps");
             string screen = app.Phone.WaitFor(s => s.Contains("=== MapPage") && s.Contains("Latitude="));
             Assert.Contains("MobileMapV4.aspx?db=DEMO&origin=Locate&Route1=R1&count=25&Latitude=29.76&Longitude=-95.36&facility=true", screen);
 
