@@ -236,7 +236,7 @@ namespace Handset
         }
 
         public const string Help =
-@"tap N|TEXT            tap an element, toolbar item or list row
+@"tap N|TEXT            tap an element, toolbar item or list row (an entry: focus it)
 type N|NAME TEXT      type into an entry (replaces its text)
 choose N ITEM         choose an item in a picker
 toggle N              flip a switch
@@ -348,6 +348,7 @@ quit";
                 case Button b: b.SendClicked(); return;
                 case Switch sw: sw.IsToggled = !sw.IsToggled; return;
                 case RadAutoCompleteView auto when t.Item != null: ControlsHost.ChooseSuggestion(auto, t.Item); return;
+                case Entry entry: FormsHost.SendFocus(entry); return;   // a tap focuses an entry, as on Android
             }
             if (!ControlsHost.Tap(t.Element))
                 throw new PhoneException($"Nothing happens when [{t.Number}] is tapped.");

@@ -149,9 +149,6 @@ namespace Server
             app.MapPost("/api/v1/upload/", upload);
             app.MapPost("/api/v1/", (Func<HttpContext, Task<IResult>>)(c => (c.Request.HasFormContentType ? upload : respond)(c)));
 
-            // The ticket history page that OriginDefinition.HistoryURL names (opened by the app's web view, without a token)
-            app.MapGet("/history", (string ticket, string member) => Results.Content(s.HistoryHtml(ticket, member), "text/html"));
-
             // Maps
             app.MapGet("/api/v1/maps/key/{hash}/{file}", Authed(s, async (c, u) =>
             {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using PolarisApi;
@@ -250,19 +249,6 @@ namespace Server
                     ret.Items.Add(ri);
                 }
                 return ret;
-            }
-        }
-
-        /// <summary>The responses recorded for a locate (ticket number and member) as a small HTML page.</summary>
-        public string HistoryHtml(string ticket, string member)
-        {
-            lock (this)
-            {
-                var ids = Tickets.Where(t => t.Get("Ticket") == ticket && t.Get("Member") == member).Select(t => t.Data.ID).ToList();
-                var rows = Responses.Where(r => r.Response is LocateTicketResponse l && ids.Contains(l.ID)).Select(r => (LocateTicketResponse)r.Response)
-                    .Select(l => $"<li>{l.ResponseDate:g} {WebUtility.HtmlEncode(l.Response)} {WebUtility.HtmlEncode(l.Memo)}</li>");
-                return $"<html><body><h3>Ticket {WebUtility.HtmlEncode(ticket)} / {WebUtility.HtmlEncode(member)}</h3><ul>{string.Concat(rows)}</ul>"
-                    + (ids.Count == 0 ? "<p>Unknown ticket</p>" : "") + "</body></html>";
             }
         }
 

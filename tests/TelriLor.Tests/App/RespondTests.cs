@@ -88,7 +88,9 @@ namespace TelriLor.Tests
             var rows = screen.Split('\n').Where(l => l.Contains("Row: ")).Select(l => l.Substring(l.IndexOf("Row: ") + 5).Split("  (#")[0].Trim()).ToArray();
             Assert.Equal(new[] { "RECENT RESPONSES", "Ongoing - excavator contacted", "Marked", "ALL RESPONSES", "Marked" }, rows.Take(5));
             app.Phone.Do("tap Marked");
-            screen = app.Phone.Do("type " + (int.Parse(Num(app.Phone.Screen(), "] Subcode")) + 1) + " 5");
+            int subcode = int.Parse(Num(app.Phone.Screen(), "] Subcode")) + 1;
+            Assert.Contains("suggestion: 5", app.Phone.Do("tap " + subcode));   // a tap focuses the entry, which shows the suggestions
+            screen = app.Phone.Do("type " + subcode + " 5");
             Assert.Contains("suggestion: 5", screen);
         }
 
