@@ -54,6 +54,7 @@ namespace Android.App
     public class Notification
     {
         internal string ChannelId, Title, Text;
+        internal int SmallIcon;
 
         public class Builder
         {
@@ -61,6 +62,7 @@ namespace Android.App
             public Builder(Content.Context context, string channelId) { n.ChannelId = channelId; }
             public Builder SetContentTitle(string title) { n.Title = title; return this; }
             public Builder SetContentText(string text) { n.Text = text; return this; }
+            public Builder SetSmallIcon(int icon) { n.SmallIcon = icon; return this; }
             public Notification Build() => n;
         }
     }
@@ -77,12 +79,25 @@ namespace Android.App
             lock (Channels) Channels.Add(channel.Id);
         }
 
-        // Android 8+ drops a notification whose channel was never created.
+        // Android 8+ drops a notification whose channel was never created; one without a small icon is refused.
         public void Notify(int id, Notification notification)
         {
+            if (notification.SmallIcon == 0) throw new ArgumentException("Invalid notification (no valid small icon)");
             lock (Channels)
                 if (!Channels.Contains(notification.ChannelId)) return;
             Host.AndroidHost.Post(new Host.PostedNotification(id, notification.Title, notification.Text));
+        }
+    }
+}
+
+namespace Android
+{
+    // the platform's own resources (android.R)
+    public static class Resource
+    {
+        public static class Drawable
+        {
+            public const int IcDialogInfo = 17301659;
         }
     }
 }

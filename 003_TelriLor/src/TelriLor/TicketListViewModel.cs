@@ -99,7 +99,7 @@ namespace TelriLor
             Pages = new ObservableCollection<TicketListDataPage>();
 
 
-            Task.Run(async () =>
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 Polaris.TicketManager.TicketsPerPage = await Settings.GetInt("TicketsPerPage",25);
                 MaxTicketsPerPage = Polaris.TicketManager.TicketsPerPage;

@@ -158,6 +158,7 @@ namespace TelriLor
                 {
                     App.TrackError(ex);
                 }
+                ct.ThrowIfCancellationRequested();
                 await Settings.Set("LoggedIn", true);
 
                 Device.BeginInvokeOnMainThread(() =>
@@ -167,12 +168,12 @@ namespace TelriLor
                 });
             });
         }
-        void onBackClicked(object sender, EventArgs e)
+        async void onBackClicked(object sender, EventArgs e)
         {
             try
             {
                 cts.Cancel();
-                task.Wait();
+                await task;
             }
             catch (Exception)
             {
@@ -202,7 +203,7 @@ namespace TelriLor
         }
         public async Task<bool> PushAndAwaitModal(ContentPage p)
         {
-            EventWaitHandle waitHandle = new EventWaitHandle(false, EventResetMode.AutoReset);
+            using EventWaitHandle waitHandle = new EventWaitHandle(false, EventResetMode.AutoReset);
             Device.BeginInvokeOnMainThread(async () =>
             {
                 p.Disappearing += (sender, e) =>

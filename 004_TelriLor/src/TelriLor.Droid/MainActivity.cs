@@ -16,7 +16,9 @@ namespace TelriLor.Droid
             Xamarin.Essentials.Platform.Init(this, savedInstanceState);
             global::Xamarin.Forms.Forms.Init(this, savedInstanceState);
 
-            // the server address(es) this device is pointed at, in place of the endpoint discovery
+#if DEBUG
+            // the server address(es) this device is pointed at, in place of the endpoint discovery (debug builds only:
+            // the launcher activity is exported, so a release build takes no endpoint from another app's intent)
             string servers = Intent.GetStringExtra("server");
             if (!string.IsNullOrWhiteSpace(servers))
             {
@@ -24,6 +26,7 @@ namespace TelriLor.Droid
                 EndpointManager.er.Endpoints[ApiController.EndpointName] = servers.Split(',').Select(s => new EndpointEntry { Url = s.Trim() }).ToList();
                 EndpointManager.endpointTracking.Clear();
             }
+#endif
 
             LoadApplication(new App());
         }

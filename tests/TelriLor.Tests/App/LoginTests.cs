@@ -156,6 +156,43 @@ namespace TelriLor.Tests
         }
 
         [Fact]
+        public void BackDuringTheTicketDownloadOrAFailingRequestEndsOnTheLoginPage()
+        {
+            using var app = new AppSession();
+            app.AllowPermissions();
+            app.LogIn("bob", "bob123");
+            object listBefore = Polaris.TicketManager.CurrentPage;
+            using (new OnRequest(app.Server.Url + "api/v1/", n => Thread.Sleep(1000)))
+            {
+                var tap = Task.Run(() => app.Phone.Do("tap CONTINUE"));
+                app.Phone.WaitFor(s => s.Contains("Downloading tickets..."), Setup);
+                app.Phone.Do("tap BACK");
+                tap.Wait();
+            }
+            Assert.True(app.Phone.WaitIdle(Setup));
+            Assert.Contains("=== LoginPage", app.Phone.Screen());
+            Assert.Same(listBefore, Polaris.TicketManager.CurrentPage); // no ticket list was made after back
+
+            // the server goes away while back is being handled: the failed request's connection error shows (the app
+            // does not freeze waiting for it), and its answer ends the setup on the login page
+            var cancelled = typeof(UserSetup).GetField("ct", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            using (new OnRequest(app.Server.Url + "api/v1/database/locators", n =>
+            {
+                SpinWait.SpinUntil(() => Application.Current.MainPage is UserSetup p && ((CancellationToken)cancelled.GetValue(p)).IsCancellationRequested, Setup);
+                app.Server.Stop();
+            }))
+            {
+                app.Phone.Do("tap LOGIN");
+                app.Phone.Do("tap CONTINUE");
+                app.Phone.Do("tap BACK");
+                app.Phone.WaitFor(s => s.Contains("=== ConnectionError"), Setup);
+            }
+            app.Phone.Do("tap RETRY");
+            string screen = app.Phone.WaitFor(s => s.Contains("=== LoginPage") && s.Contains("[ LOGIN ]"), Setup);
+            Assert.DoesNotContain("ConnectionError", screen);
+        }
+
+        [Fact]
         public void TheServerStoppedDuringTheSetupBringsTheConnectionErrorAndRetryFinishes()
         {
             using var app = new AppSession();

@@ -45,7 +45,7 @@ namespace TelriLor
                     string msg = "";
                     if (!Notifications.CheckSupport(out msg))
                     {
-                        await Application.Current.MainPage.DisplayAlert("Notifications Not Supported", msg, "OK");
+                        await Device.InvokeOnMainThreadAsync(() => Application.Current.MainPage.DisplayAlert("Notifications Not Supported", msg, "OK"));
                     }
                     if (await App.RequestAllPermissions())
                     {

@@ -18,7 +18,7 @@ namespace TelriLor
         {
             base.OnAppearing();
 
-            Task.Run(async () =>
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 await Load();
             });

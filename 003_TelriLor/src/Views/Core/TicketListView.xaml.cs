@@ -34,7 +34,7 @@ namespace TelriLor
 
         public void SetFilter(ITicketFilter filter)
         {
-            BindingContext = new TicketListViewModel(pageView, filter);
+            BindingContext = new TicketListViewModel(pageView, filter) { BusyIndicator = busyIndicator };
         }
 
         private void OnSelection(object sender, SelectedItemChangedEventArgs e)

@@ -24,6 +24,7 @@ namespace TelriLor.Droid.Push
             var notification = new Notification.Builder(Android.App.Application.Context, ChannelId)
                 .SetContentTitle(title)
                 .SetContentText(text)
+                .SetSmallIcon(global::Android.Resource.Drawable.IcDialogInfo)
                 .Build();
             Manager.Notify(++lastId, notification);
         }

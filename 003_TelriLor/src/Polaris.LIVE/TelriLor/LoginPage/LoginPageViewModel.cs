@@ -45,17 +45,17 @@ namespace TelriLor.LoginPage
             if (Preferences.Get("Version", "") != AppInfo.VersionString)
             {
                 Preferences.Set("Version", AppInfo.VersionString);
-                ClearData(false);
+                Task clearing = ClearData(false);
                 if (loggedin)
                 {
                     loggedin = false;
-                    Task.Run(async () => { await Login(); });
+                    Device.BeginInvokeOnMainThread(async () => { await clearing; await Login(); });
                 }
             }
             else
             {
                 if (loggedin)
-                    Task.Run(async () => { await Login(); });
+                    Device.BeginInvokeOnMainThread(async () => { await Login(); });
             }
         }
 
@@ -371,7 +371,7 @@ namespace TelriLor.LoginPage
             LoginType login = (LoginType)obj;
 
             if (login == LoginType.Normal)
-                Task.Run(async () => { await Login(); });
+                Device.BeginInvokeOnMainThread(async () => { await Login(); });
         }
 
         private void SubmitPasswordReset()

@@ -65,8 +65,10 @@ namespace TelriLor
 		public TicketPage(string origin, int tid)
 		{
 			InitializeComponent();
-			BindingContext = new TicketViewModel { NavigationHandler = this };
-			Task.Run(async () => { await LoadTicket(origin, tid); });
+			BindingContext = new TicketViewModel { NavigationHandler = this, ResponseView = respView };
+			tabView.PropertyChanged += tabChanged;
+			switchViewBtn.Clicked += SwitchViewBtn_Clicked;
+			Device.BeginInvokeOnMainThread(async () => { await LoadTicket(origin, tid); });
 		}
 
 		public async Task<TicketPage> LoadTicket(TicketListDataItem ticketItem)
