@@ -349,6 +349,7 @@ namespace QuataNex
                 {
                     if (await ReauthorizeToken())
                     {
+                        resp.Dispose();
                         resp = await SendAsync(await HttpExtensions.CloneAsync(req));
                     }
                 }
@@ -390,6 +391,7 @@ namespace QuataNex
                 {
                     if (await ReauthorizeToken())
                     {
+                        resp.Dispose();
                         resp = await SendAsync(await HttpExtensions.CloneAsync(req));
                     }
                 }
@@ -430,6 +432,7 @@ namespace QuataNex
                 {
                     if (await ReauthorizeToken())
                     {
+                        resp.Dispose();
                         resp = await SendAsync(await HttpExtensions.CloneAsync(req));
                     }
                 }
@@ -470,6 +473,7 @@ namespace QuataNex
                 {
                     if (await ReauthorizeToken())
                     {
+                        resp.Dispose();
                         resp = await SendAsync(await HttpExtensions.CloneAsync(req));
                     }
                 }

@@ -174,7 +174,7 @@ namespace Polaris
                     return false;
                 }
             } catch(Exception e) {
-                
+                Polaris.Log(e, "Could not load routes...");
             }
             return false;
         }
@@ -454,7 +454,8 @@ namespace Polaris
                     List<TicketIndex> unflagged = await TicketIndices.GetFlagged();
                     foreach (TicketIndex ui in unflagged) {
                         ITicketDatabase tdb = await GetDatabase(ui.Origin);
-                        await tdb.DeleteTicket(ui.Index);
+                        if (tdb != null)
+                            await tdb.DeleteTicket(ui.Index);
                     }
                     await TicketIndices.DeleteFlagged();
                 }
@@ -767,8 +768,10 @@ namespace Polaris
                                 foreach (ResponseResult rr in rbri.Results) {
                                     foreach (IResponse r in resplist) {
                                         if (r.ResponseID == rr.ID) {
-                                            await RemoveResponse(r);
-                                            await RemoveAttachmentsForTicket(rr.TicketID); 
+                                            if (rr.Success) {
+                                                await RemoveResponse(r);
+                                                await RemoveAttachmentsForTicket(rr.TicketID);
+                                            }
                                             if (callback != null)
                                                 callback(r, rr.Success, rr.Success ? "Success" : "Failed");
                                             break;
@@ -824,7 +827,7 @@ namespace Polaris
                 Responses = new List<IResponse>() { r }
             });
             GeneralResult gr = await rc.SendResponseBatch(rbr);
-            bool allsuccess = true;
+            bool allsuccess = false;
             if (gr != null) {
                 if (gr.Status == GeneralStatus.OK) {
                     ResponseBatchResponse resp = (ResponseBatchResponse)gr.Response;
@@ -876,6 +879,7 @@ namespace Polaris
             });
             GeneralResult gr = await rc.SendResponseBatch(rbr);
             bool allsuccess = true;
+            int confirmed = 0;
             if (gr != null) {
                 if (gr.Status == GeneralStatus.OK) {
                     ResponseBatchResponse resp = (ResponseBatchResponse)gr.Response;
@@ -887,6 +891,7 @@ namespace Polaris
                                     if (rr.Success) {
                                         await RemoveResponse(r);
                                         await RemoveAttachmentsForTicket(rr.TicketID);
+                                        confirmed++;
                                         break;
                                     } else {
                                         allsuccess = false;
@@ -905,7 +910,7 @@ namespace Polaris
             foreach (IResponse r in rlist) {
                 await SetTicketAsResponded(r.Origin, r.ID);
             }
-            if (allsuccess)
+            if (allsuccess && confirmed == rlist.Count)
                 return true;
             Polaris.Log("Could not send response, queuing for later...");
             return false;

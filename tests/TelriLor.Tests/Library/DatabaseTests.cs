@@ -44,6 +44,12 @@ namespace TelriLor.Tests
                 var a = Assert.Single(await attachments.GetAttachmentsForTicket(11));
                 await attachments.DeleteAttachment(a);
                 Assert.False(await attachments.TicketHasAttachments(11));
+
+                await attachments.WriteAttachment(new Attachment { TicketID = 13, Origin = "LOCATE", Filename = "old.jpg", AttachDate = DateTime.Now.AddDays(-40) });
+                await attachments.WriteAttachment(new Attachment { TicketID = 14, Origin = "LOCATE", Filename = "new.jpg", AttachDate = DateTime.Now.AddDays(-20) });
+                await attachments.DeleteOldAttachments();
+                Assert.False(await attachments.TicketHasAttachments(13));
+                Assert.True(await attachments.TicketHasAttachments(14));
             }
         }
     }

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Polaris;
+using Polaris.Filters;
 using PolarisApi;
+using PolarisApi.Attachments;
 using PolarisApi.Responses;
 using PolarisApi.Tickets;
 using QuataNex;
@@ -118,6 +120,10 @@ namespace TelriLor.Tests
             Assert.Equal(("2601010001", "ABC02", "R1"), (sibling.Ticket, sibling.Member, sibling.Route));
             Assert.True(sibling.DueBy > DateTime.Now && sibling.NdResp);
             Assert.Equal("FF 5001", (await (await TicketManager.GetDatabase("FREEFORM")).GetTicket(5001)).GetTitle());
+            var all = (await TicketManager.GetTickets()).Select(t => t.ID).ToList();
+            Assert.Equal(7, all.Count);
+            Assert.Equal(all.Take(5), (await TicketManager.TicketIndices.GetPage(0, 5, new FilterAllTickets())).Select(i => i.Index));
+            Assert.Equal(all.Skip(5), (await TicketManager.TicketIndices.GetPageTickets(1, 5, new FilterAllTickets())).Select(t => t.ID));
 
             Assert.True(await new DatabaseController().SetRoutes("R3", null, null));
             await s.DownloadAll();
@@ -143,10 +149,12 @@ namespace TelriLor.Tests
             Assert.Equal(2, (await TicketManager.GetQueuedResponses("LOCATE")).Count);
 
             s.Server.Restart();
+            await TicketManager.QueueAttachment(new Attachment { TicketID = 1003, Origin = "LOCATE", Filename = s.File("p.jpg"), AttachDate = DateTime.Now });
             var sent = new List<(long, bool)>();
             await TicketManager.SendAllResponses("LOCATE", (r, ok, text) => sent.Add((r.ID, ok)));
             Assert.Equal(new[] { (1003L, false), (1009L, true) }, sent.OrderBy(x => x.Item1));
-            Assert.Empty(await TicketManager.GetQueuedResponses("LOCATE"));
+            Assert.Equal(new[] { 1003L }, (await TicketManager.GetQueuedResponses("LOCATE")).Select(r => r.ID)); // refused: kept for a later try
+            Assert.Equal(0, Assert.Single(await TicketManager.GetQueuedAttachments()).Deleted);
             await s.DownloadAll();
             Assert.Equal(3, await new TicketManager().GetTicketTotal()); // 1004, 1010, 5001 are left open
         }

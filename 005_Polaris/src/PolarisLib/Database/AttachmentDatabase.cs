@@ -31,6 +31,8 @@ namespace Polaris.Database
             {
                 if (results.Status == TaskStatus.RanToCompletion)
                     Opened = true;
+                else
+                    results.GetAwaiter().GetResult();
             });
         }
 
@@ -108,7 +110,7 @@ namespace Polaris.Database
         {
             await CreateTableIfNotExists();
 
-            await db.QueryAsync<T>("DELETE FROM Files WHERE (JulianDay(AttachDate) - JulianDay('now')) > 30");
+            await db.QueryAsync<T>("DELETE FROM Files WHERE (JulianDay('now') - JulianDay(AttachDate)) > 30");
         }
 
         public async Task<bool> TicketHasAttachments(long ticketID)

@@ -17,6 +17,7 @@ namespace Polaris.Database
         {
             await db.CreateTableAsync<T>().ContinueWith(results =>
             {
+                results.GetAwaiter().GetResult();
                 Console.WriteLine($"Table created for database '{Filename}'");
                 Opened = true;
             });

@@ -42,7 +42,7 @@ namespace Polaris.Filters
         {
             try
             {
-                var tickets = await db.Table<TicketIndex>().Where(n => n.Downloaded==true).OrderBy(n => n.Order).ToListAsync();
+                var tickets = await db.Table<TicketIndex>().Where(n => n.Downloaded==true).OrderBy(n => n.Order).Skip(page * perpage).Take(perpage).ToListAsync();
                 return tickets;
             }
             catch (Exception e)
@@ -56,7 +56,7 @@ namespace Polaris.Filters
         {
             try
             {
-                var tickets = await db.Table<TicketIndex>().Where(n => n.Downloaded==true).OrderBy(n => n.Order).ToListAsync();
+                var tickets = await db.Table<TicketIndex>().Where(n => n.Downloaded==true).OrderBy(n => n.Order).Skip(page * perpage).Take(perpage).ToListAsync();
 
                 var results = new List<ITicket>();
                 foreach (var t in tickets)
