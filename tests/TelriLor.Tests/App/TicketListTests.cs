@@ -178,5 +178,32 @@ namespace TelriLor.Tests
             }
             finally { db.CloseAsync().Wait(); File.Delete(file); }
         }
+
+        [Fact]
+        public void SortsRankByPriorityThenDueDateThenDistance()
+        {
+            DateTime now = DateTime.Now;
+            var nearLater = new LocateTicket { Priority = 2, DueBy = now.AddHours(2), Distance = 1 };
+            var farSooner = new LocateTicket { Priority = 2, DueBy = now.AddHours(1), Distance = 5 };
+            var emergencySooner = new LocateTicket { Priority = 52, DueBy = now.AddHours(1) };
+            // each key decides alone: a sooner due date beats a shorter distance, a lower priority a sooner due date
+            Assert.Equal(new ITicket[] { farSooner, nearLater }, new FilterDueSoon().Sort(new List<ITicket> { nearLater, farSooner }));
+            Assert.Equal(new ITicket[] { nearLater, emergencySooner }, new FilterSearch(null, null, null, null).Sort(new List<ITicket> { emergencySooner, nearLater }));
+        }
+
+        [Fact]
+        public void PagesCutTheWholeSortedListNotTheTicketsStoredFirst()
+        {
+            using var app = new AppSession();
+            app.ToTicketList("alice", "alice123");
+            app.Phone.WaitFor(s => s.Contains("Row: "));
+            app.Phone.Do("gps 29.7590 -95.3690"); // at 900 LOUISIANA ST: the nearest tickets are not the first ones stored
+            foreach (Polaris.ITicketFilter filter in new Polaris.ITicketFilter[] { new FilterNearby(), new FilterNearbyAll() })
+            {
+                var all = Polaris.TicketManager.GetTickets(filter).Result.Select(t => t.Origin + t.ID).ToList();
+                var paged = Enumerable.Range(0, (all.Count + 2) / 3).SelectMany(p => Polaris.TicketManager.TicketIndices.GetPageTickets(p, 3, filter).Result).Select(t => t.Origin + t.ID);
+                Assert.Equal(all, paged);
+            }
+        }
     }
 }

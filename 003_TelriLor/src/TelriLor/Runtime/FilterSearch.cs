@@ -127,7 +127,12 @@ namespace TelriLor
                     var l1 = (LocateTicket)a;
                     var l2 = (LocateTicket)b;
 
-                    return l1.DueBy.CompareTo(l2.DueBy) + l1.Priority.CompareTo(l2.Priority);
+                    if (l1.Priority != l2.Priority)
+                    {
+                        return l1.Priority.CompareTo(l2.Priority);
+                    }
+
+                    return l1.DueBy.CompareTo(l2.DueBy);
                 }
 
                 return 0;

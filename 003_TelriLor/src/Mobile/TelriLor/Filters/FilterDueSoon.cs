@@ -53,12 +53,12 @@ namespace TelriLor
                     newtotal--;
                 }
 
-                if(d.DayOfWeek == DayOfWeek.Saturday)
+                else if(d.DayOfWeek == DayOfWeek.Saturday)
                 {
                     newtotal--;
                 }
 
-                if(d.DayOfWeek == DayOfWeek.Sunday)
+                else if(d.DayOfWeek == DayOfWeek.Sunday)
                 {
                     newtotal--;
                 }
@@ -144,7 +144,12 @@ namespace TelriLor
                         return o1.Priority.CompareTo(o2.Priority);
                     }
 
-                    return o1.DueBy.CompareTo(o2.DueBy) + o1.Distance.CompareTo(o2.Distance);
+                    if (o1.DueBy != o2.DueBy)
+                    {
+                        return o1.DueBy.CompareTo(o2.DueBy);
+                    }
+
+                    return o1.Distance.CompareTo(o2.Distance);
                 }
 
                 return 0;

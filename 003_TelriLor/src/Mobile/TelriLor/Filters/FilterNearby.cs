@@ -5,6 +5,7 @@ using SQLite;
 
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace TelriLor
@@ -117,8 +118,6 @@ namespace TelriLor
 
                 var retlist = new List<ITicket>();
                 var list = await tquery.ToListAsync();
-                var startN = (page * perpage) + 1;
-                int idx = 0;
                 for (int i = 0; i < list.Count; i++)
                 {
                     TicketIndex tidx = list[i];
@@ -137,17 +136,7 @@ namespace TelriLor
                         {
                             if (lquery.Priority == 52)
                             {
-                                idx++;
-                                if (idx < startN)
-                                {
-                                    continue;
-                                }
-
                                 retlist.Add(ticket);
-                                if (retlist.Count >= perpage)
-                                {
-                                    return Sort(retlist);
-                                }
                                 continue;
                             }
                         }
@@ -155,20 +144,12 @@ namespace TelriLor
                         var days = ticket.DueDate - DateTime.Now;
                         if (days.TotalDays < 5)
                         {
-                            idx++;
-                            if (idx >= startN)
-                            {
-                                retlist.Add(ticket);
-                                if (retlist.Count >= perpage)
-                                {
-                                    return Sort(retlist);
-                                }
-                            }
+                            retlist.Add(ticket);
                         }
                     }
                 }
 
-                return Sort(retlist);
+                return Sort(retlist).Skip(page * perpage).Take(perpage).ToList();
             }
             catch (Exception e)
             {

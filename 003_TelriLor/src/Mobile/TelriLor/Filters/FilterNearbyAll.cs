@@ -5,6 +5,7 @@ using SQLite;
 
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace TelriLor
@@ -58,7 +59,7 @@ namespace TelriLor
             {
                 var loc = await LocationManager.GetLocation();
 
-                var tquery = db.Table<TicketIndex>().Where((n) => n.Downloaded == true && n.Responded == false).OrderBy(n => n.Order).Skip(page * perpage).Take(perpage);
+                var tquery = db.Table<TicketIndex>().Where((n) => n.Downloaded == true && n.Responded == false).OrderBy(n => n.Order);
                 
                 var retlist = new List<ITicket>();
                 var list = await tquery.ToListAsync();
@@ -78,7 +79,7 @@ namespace TelriLor
 
                 retlist.Sort((a, b) => { return a.Distance.CompareTo(b.Distance); });
 
-                return retlist;
+                return retlist.Skip(page * perpage).Take(perpage).ToList();
             }
             catch (Exception e)
             {
