@@ -313,8 +313,8 @@ namespace TelriLor
                 res.TextColor = legend.TextColor;
                 res.BorderColor = ColorUtils.ColorToHex(c);
             }
-            res.Ticket = TicketManager.CurrentTicket.GetTitle();
-            res.Description = TicketManager.CurrentTicket.GetDesc();          
+            res.Ticket = ticket.GetTitle();
+            res.Description = ticket.GetDesc();          
 
             //get current location
             try
@@ -382,7 +382,10 @@ namespace TelriLor
             bool success = false;
             string route = ResponseView.DestinationRoute;
             if (string.IsNullOrEmpty(route))
+            {
+                EnableResponse = true;
                 return;
+            }
             TicketsController tc = new TicketsController();
             string origin = t.Origin;
             TicketBatchReroute req = new TicketBatchReroute();
@@ -406,7 +409,7 @@ namespace TelriLor
                 {                    
                     success = true;
                     //update all the local tickets
-                    foreach (var s in siblings)
+                    foreach (var s in siblings ?? new List<ITicket>())
                     {
                         if (s.Origin != origin) //not the right origin to reroute
                             continue;

@@ -12,6 +12,7 @@ namespace Xamarin.Forms
     public interface INavigation
     {
         IReadOnlyList<Page> NavigationStack { get; }
+        IReadOnlyList<Page> ModalStack { get; }
         Task PushAsync(Page page);
         Task PushModalAsync(Page page);
         Task<Page> PopModalAsync();
@@ -244,6 +245,8 @@ namespace Xamarin.Forms
         {
             get { var n = Nav(); if (n == null) return new Page[0]; lock (n.Stack) return n.Stack.ToArray(); }
         }
+
+        public IReadOnlyList<Page> ModalStack => App.ModalPages;
 
         public Task PushAsync(Page page) { NavOrThrow().Push(page); return Task.CompletedTask; }
 

@@ -95,6 +95,34 @@ namespace TelriLor.Tests
         }
 
         [Fact]
+        public void TheRespondTabSetForAnotherTicketShowsAndSendsOnlyThatTicketsMembers()
+        {
+            using var app = new AppSession();
+            app.ToTicketList();
+            string screen = OpenRespondTab(app, "2601010001");
+            Assert.Contains("Response for ABC02", screen);
+
+            var page = app.Phone.CurrentPage;
+            var other = Polaris.TicketManager.GetDatabase("LOCATE").GetAwaiter().GetResult().GetTicket(1003).GetAwaiter().GetResult();
+            var set = app.Phone.OnUi(() =>
+            {
+                Polaris.TicketManager.CurrentTicket = other;
+                return page.FindByName<ResponseView>("respView").SetContent(other);
+            });
+            Assert.True(set.Wait(Long));
+            screen = app.Phone.Screen();
+            Assert.Contains("Response for XYZ01", screen);
+            Assert.DoesNotContain("Response for ABC0", screen);
+
+            SelectResponse(app, 0, "Located and marked");
+            app.Phone.Do("tap RESPOND");
+            Assert.Contains("Response Successful", app.Phone.WaitFor(s => s.Contains("=== ResponseResultPage"), Long));
+            var sent = Recorded(app).Single();
+            Assert.Equal(1003, sent.ID);
+            Assert.Equal("010", sent.Response);
+        }
+
+        [Fact]
         public void NothingIsSentWithoutAResponseAPictureOrAnExcavator()
         {
             using var app = new AppSession();
@@ -170,6 +198,8 @@ namespace TelriLor.Tests
             using var app = new AppSession();
             app.ToTicketList();
             OpenRespondTab(app, "2601010008");
+            app.Phone.Do("tap REROUTE");   // no route chosen yet: nothing is sent and the tab stays usable
+            app.Phone.WaitFor(s => s.Contains("[ REROUTE ]") && !s.Contains("Sending response, one moment..."), TimeSpan.FromSeconds(10));
             string screen = app.Phone.Do("choose " + Num(app.Phone.Screen(), "Picker:") + " R3");
             Assert.Contains("Picker: R3", screen);
             app.Phone.Do("tap REROUTE");

@@ -311,7 +311,7 @@ namespace TelriLor
             bool bHasCrashed = HasCrashed();
             if (bHasCrashed)
             {
-                ClearData();
+                AsyncHelpers.RunSync(async () => { await ClearData(); return true; });
             }
 
             ErrorHandler.LogError += ErrorHandler_LogError;
@@ -470,7 +470,7 @@ namespace TelriLor
                 DatabaseController db = new DatabaseController();
                 if (loginresult.Authenticated == false)
                 {
-                    Settings.Set("LoggedIn", false);
+                    await Settings.Set("LoggedIn", false);
                     SwitchPage(new LoginPage.LoginPage());
                 }
             }
@@ -501,7 +501,7 @@ namespace TelriLor
 
                 string url = await ApiController.GetUrl("UPLOAD_V1");
 
-                var content = new MultipartFormDataContent();
+                using var content = new MultipartFormDataContent();
                 var ms = File.OpenRead(attachment.Filename);
                 content.Add(new StreamContent(ms), "blob", "\"" + Path.GetFileName(attachment.Filename) + "\"");
                 content.Add(new StringContent(attachment.TicketID.ToString()), "ticketid");
@@ -515,7 +515,7 @@ namespace TelriLor
                 }
                 catch (ObjectDisposedException)
                 {
-                    HttpClient client = new HttpClient();
+                    using HttpClient client = new HttpClient();
                     msg = await client.PostAsync(url, content);
                 }
 
@@ -536,6 +536,7 @@ namespace TelriLor
                     if (callback != null)
                         callback(false, "Queued");
                 }
+                msg?.Dispose();
             }
             catch (Exception ex)
             {
@@ -654,8 +655,8 @@ namespace TelriLor
             if (Application.Current != null &&
                 Application.Current.MainPage != null &&
                 Application.Current.MainPage.Navigation != null && 
-                Application.Current.MainPage.Navigation.NavigationStack != null &&
-                Application.Current.MainPage.Navigation.NavigationStack.Count > 0)
+                Application.Current.MainPage.Navigation.ModalStack != null &&
+                Application.Current.MainPage.Navigation.ModalStack.Count > 0)
             {
                 await Application.Current.MainPage.Navigation.PopModalAsync();
             }

@@ -36,7 +36,14 @@ namespace TelriLor
         {
             Task.Run(async () =>
             {
-                await GenerateData(TicketManager.CurrentTicket);
+                try
+                {
+                    await GenerateData(TicketManager.CurrentTicket);
+                }
+                catch (Exception ex)
+                {
+                    App.TrackError(ex);
+                }
                 await LoadRecentResponses();
 
                 Device.BeginInvokeOnMainThread(() =>

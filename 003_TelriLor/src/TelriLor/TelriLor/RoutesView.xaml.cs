@@ -97,7 +97,15 @@ namespace TelriLor
                     App.SetPage(new TicketListPage(true));
                 }
 
-            });
+            }).ContinueWith(t =>
+            {
+                App.TrackError(t.Exception);
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    statusLbl.IsVisible = false;
+                    continueBtn.IsVisible = true;
+                });
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public List<string> Routes { get; set; }

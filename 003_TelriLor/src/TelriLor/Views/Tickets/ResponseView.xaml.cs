@@ -55,8 +55,9 @@ namespace TelriLor
         {
             CurrentTicket = t;
 
-            // Clear the response groups
+            // Clear the response groups and their layouts
             ResponseGroups.Clear();
+            this.respLayout.Children.Clear();
 
             List<ITicket> siblings = await Polaris.TicketManager.GetTicketSiblings(t);
 
@@ -75,7 +76,7 @@ namespace TelriLor
         {
             get
             {
-                return this.reroute.SelectedItem.ToString();
+                return this.reroute.SelectedItem?.ToString();
             }
         }
 
