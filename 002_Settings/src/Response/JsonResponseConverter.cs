@@ -36,17 +36,17 @@ namespace PolarisApi
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
             // Load this into a JObject to figure out what type it is
-            var jTicket = JObject.Load(reader);
+            var jResponse = JObject.Load(reader);
             IResponse ret = null;
 
-            var type = jTicket["origin"] ?? jTicket["Origin"];
+            var type = jResponse["origin"] ?? jResponse["Origin"];
             switch (type.ToString())
             {
                 case "LOCATE": ret = new LocateTicketResponse(); break;
                 case "FREEFORM": ret = new FreeformTicketResponse(); break;
             }
 
-            serializer.Populate(jTicket.CreateReader(), ret);
+            serializer.Populate(jResponse.CreateReader(), ret);
 
             return ret;
         }
