@@ -406,7 +406,7 @@ namespace TelriLor
             TakePhoto();
         }
 
-        void RemoveBook(object sender, EventArgs e)
+        void RemovePhoto(object sender, EventArgs e)
         {
             PhotoItem item = (sender as BindableObject).BindingContext as PhotoItem;
             if (item != null)
