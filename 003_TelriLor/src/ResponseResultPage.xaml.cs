@@ -9,11 +9,11 @@ namespace TelriLor {
 
         #region Constructor
 
-        public ResponseResultPage(ResponseResultView.Animations n) {
+        public ResponseResultPage(ResponseResultView.Animations animation) {
 
             InitializeComponent();
 
-            resultView.SetSuccess(n);
+            resultView.SetSuccess(animation);
         }
 
         #endregion Constructor

@@ -21,9 +21,9 @@ namespace TelriLor
             Routed
         }
 
-        public void SetSuccess(Animations n)
+        public void SetSuccess(Animations animation)
         {
-            switch (n)
+            switch (animation)
             {
                 case Animations.Queued:
                     resultLbl.Text = "Failed to send response. Queued it for later.";
