@@ -65,16 +65,16 @@ namespace TelriLor
         {
             Items.Clear();
 
-            DatabaseController lodController = new DatabaseController();
+            DatabaseController controller = new DatabaseController();
 
             String file = App.GetPath(Polaris.Paths.RoutesFile);
-            var final = await lodController.LoadOrFetchRoutes(file);
-            if (final.Status != GeneralStatus.OK) { return; }
+            var result = await controller.LoadOrFetchRoutes(file);
+            if (result.Status != GeneralStatus.OK) { return; }
 
 
-            if (final.Status == GeneralStatus.OK)
+            if (result.Status == GeneralStatus.OK)
             {
-                var resp = final.Response as RouteResponse;
+                var resp = result.Response as RouteResponse;
 
                 if (resp != null)
                 {
