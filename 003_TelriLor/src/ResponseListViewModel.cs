@@ -33,14 +33,14 @@ namespace TelriLor
             Responses.Clear();
             
             var getData = new QuataNex.DatabaseController().LoadOrFetchResponses(App.GetPath(Paths.ResponseFile));
-            var db = getData.Result;
-            if (db.Status != QuataNex.GeneralStatus.OK)
+            var result = getData.Result;
+            if (result.Status != QuataNex.GeneralStatus.OK)
             {
                 return null;
             }
             else
             {
-                var responses = (ResponseListResponse)db.Response;
+                var responses = (ResponseListResponse)result.Response;
                 if (responses == null) return Responses;
 
                 foreach (var response in responses.Responses)
