@@ -84,10 +84,10 @@ namespace TelriLor
                     var ticket = await ticketdb.GetTicket(tidx.Index);
                     if (ticket != null)
                     {
-                        var lquery = (ticket as LocateTicket);
-                        if (lquery != null)
+                        var locTicket = (ticket as LocateTicket);
+                        if (locTicket != null)
                         {
-                            if (lquery.Priority == 52)
+                            if (locTicket.Priority == 52)
                             {
                                 idx++;
                                 if (idx < startN)
@@ -174,10 +174,10 @@ namespace TelriLor
                     var ticket = await ticketdb.GetTicket(tidx.Index);
                     if (ticket != null)
                     {
-                        var lquery = (ticket as LocateTicket);
-                        if (lquery != null)
+                        var locTicket = (ticket as LocateTicket);
+                        if (locTicket != null)
                         {
-                            if (lquery.Priority == 52)
+                            if (locTicket.Priority == 52)
                             {
                                 idx++;
                                 if (idx < startN)

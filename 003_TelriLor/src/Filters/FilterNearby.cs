@@ -62,10 +62,10 @@ namespace TelriLor
                         var lon2 = ticket.Longitude;
                         ticket.Distance = MathUtil.distance(lat1, lon1, lat2, lon2, 'M');
 
-                        var lquery = (ticket as LocateTicket);
-                        if (lquery != null)
+                        var locTicket = (ticket as LocateTicket);
+                        if (locTicket != null)
                         {
-                            if (lquery.Priority == 52)
+                            if (locTicket.Priority == 52)
                             {
                                 idx++;
                                 if (idx < startN)
@@ -131,10 +131,10 @@ namespace TelriLor
                         var lon2 = ticket.Longitude;
                         ticket.Distance = MathUtil.distance(lat1, lon1, lat2, lon2, 'M');
 
-                        var lquery = (ticket as LocateTicket);
-                        if (lquery != null)
+                        var locTicket = (ticket as LocateTicket);
+                        if (locTicket != null)
                         {
-                            if (lquery.Priority == 52)
+                            if (locTicket.Priority == 52)
                             {
                                 retlist.Add(ticket);
                                 continue;
