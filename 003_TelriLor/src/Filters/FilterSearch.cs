@@ -65,33 +65,33 @@ namespace TelriLor
                     var ticket = await man.GetTicket(tindex.Index);
                     if (ticket != null)
                     {
-                        var stop = false;
+                        var matches = false;
                         if (ticket is LocateTicket)
                         {
                             var locTicket = (LocateTicket)ticket;
 
                             if (!String.IsNullOrWhiteSpace(this.Ticket) && locTicket.Ticket.ToUpper().Contains(this.Ticket.ToUpper()))
                             {
-                                stop = true;
+                                matches = true;
                             }
 
                             if (!String.IsNullOrWhiteSpace(this.Address) && locTicket.Street.ToUpper().Contains(this.Address.ToUpper()))
                             {
-                                stop = true;
+                                matches = true;
                             }
 
                             if (!String.IsNullOrWhiteSpace(this.County) && locTicket.Cnty.ToUpper().Contains(this.County.ToUpper()))
                             {
-                                stop = true;
+                                matches = true;
                             }
 
                             if (!String.IsNullOrWhiteSpace(this.Route) && locTicket.Route.ToUpper().Contains(this.Route.ToUpper()))
                             {
-                                stop = true;
+                                matches = true;
                             }
                         }
 
-                        if (stop)
+                        if (matches)
                         {
                             idx++;
 
@@ -159,33 +159,33 @@ namespace TelriLor
                     var ticket = await man.GetTicket(tindex.Index);
                     if (ticket != null)
                     {
-                        var stop = false;
+                        var matches = false;
                         if(ticket is LocateTicket)
                         {
                             var locTicket = (LocateTicket)ticket;
 
                             if(!String.IsNullOrWhiteSpace(this.Ticket) && locTicket.Ticket.ToUpper().Contains(this.Ticket.ToUpper()))
                             {
-                                stop = true;
+                                matches = true;
                             }
 
                             if (!String.IsNullOrWhiteSpace(this.Address) && locTicket.Street.ToUpper().Contains(this.Address.ToUpper()))
                             {
-                                stop = true;
+                                matches = true;
                             }
 
                             if (!String.IsNullOrWhiteSpace(this.County) && locTicket.Cnty.ToUpper().Contains(this.County.ToUpper()))
                             {
-                                stop = true;
+                                matches = true;
                             }
 
                             if (!String.IsNullOrWhiteSpace(this.Route) && locTicket.Route.ToUpper().Contains(this.Route.ToUpper()))
                             {
-                                stop = true;
+                                matches = true;
                             }
                         }
 
-                        if (stop)
+                        if (matches)
                         {
                             idx++;
 
