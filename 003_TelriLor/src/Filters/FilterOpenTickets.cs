@@ -25,7 +25,7 @@ namespace TelriLor
 
         public string GetTitle(int total)
         {
-            return String.Format($"{total} Tickets");
+            return $"{total} Tickets";
         }
 
         public async Task<List<ITicket>> GetTicketPage(int page, int perpage)

@@ -25,7 +25,7 @@ namespace TelriLor
 
         public string GetTitle(int total)
         {
-            return String.Format($"{total} Filtered");
+            return $"{total} Filtered";
         }
 
         public FilterSearch(String ticket, String address, String county, String route)
