@@ -315,7 +315,7 @@ namespace TelriLor
             {
 
                 //Refresh our routes
-                var orgs = await new QuataNex.DatabaseController().FetchRoutes(App.GetPath(Polaris.Paths.RoutesFile));
+                var routes = await new QuataNex.DatabaseController().FetchRoutes(App.GetPath(Polaris.Paths.RoutesFile));
 
                 //refresh our originators
                 await Polaris.TicketManager.LoadOriginators(App.GetPath(Polaris.Paths.OriginatorFile));
