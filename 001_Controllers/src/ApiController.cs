@@ -252,10 +252,7 @@ namespace QuataNex
         public async Task<GeneralResult> Load<T>(string file) where T : ApiResponse
         {
             // BEGIN load the latest file
-            GeneralResult ret = new GeneralResult();
-
-            string json = "";
-            json = File.ReadAllText(file);
+            string json = File.ReadAllText(file);
 
             // End load the latest file
             return await Parse<T>(json);
