@@ -316,9 +316,9 @@ namespace QuataNex
                 Reauthorize();
             if (AuthInfo != null)
             {
-                using (LoginController db = new LoginController())
+                using (LoginController login = new LoginController())
                 {
-                    var res = await db.LoginApp(AuthInfo.Username, AuthInfo.Password, AuthInfo.Platform, AuthInfo.InstallID, AuthInfo.Data, AuthInfo.Version, "TOKEN", "LOCATE");
+                    var res = await login.LoginApp(AuthInfo.Username, AuthInfo.Password, AuthInfo.Platform, AuthInfo.InstallID, AuthInfo.Data, AuthInfo.Version, "TOKEN", "LOCATE");
                     if (res != null && res.Status == LoginStatus.OK)
                     {    // We have a token, we should be ok
 
