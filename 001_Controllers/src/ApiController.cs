@@ -252,10 +252,7 @@ namespace QuataNex
         public async Task<GeneralResult> Load<T>(string file) where T : ApiResponse
         {
             // BEGIN load the latest file
-            GeneralResult ret = new GeneralResult();
-
-            string json = "";
-            json = File.ReadAllText(file);
+            string json = File.ReadAllText(file);
 
             // End load the latest file
             return await Parse<T>(json);
@@ -319,9 +316,9 @@ namespace QuataNex
                 Reauthorize();
             if (AuthInfo != null)
             {
-                using (LoginController db = new LoginController())
+                using (LoginController login = new LoginController())
                 {
-                    var res = await db.LoginApp(AuthInfo.Username, AuthInfo.Password, AuthInfo.Platform, AuthInfo.InstallID, AuthInfo.Data, AuthInfo.Version, "TOKEN", "LOCATE");
+                    var res = await login.LoginApp(AuthInfo.Username, AuthInfo.Password, AuthInfo.Platform, AuthInfo.InstallID, AuthInfo.Data, AuthInfo.Version, "TOKEN", "LOCATE");
                     if (res != null && res.Status == LoginStatus.OK)
                     {    // We have a token, we should be ok
 
