@@ -61,7 +61,7 @@ namespace TelriLor
             this.Resources.Add(buttonStyle);
 
             var drawerTemplate = new ControlTemplate();
-            var drawerTemplateLoader = new az();
+            var drawerTemplateLoader = new MenuDrawerTemplateLoader();
             drawerTemplateLoader.parentValues = new object[] { drawerTemplate, this };
             drawerTemplateLoader.root = this;
             ((Xamarin.Forms.Internals.IDataTemplate)drawerTemplate).LoadTemplate = drawerTemplateLoader.LoadDataTemplate;

@@ -5,7 +5,7 @@ namespace TelriLor
         /// <summary>
         /// Loads the MenuDrawer control template: the side menu around the page's content.
         /// </summary>
-        class az
+        class MenuDrawerTemplateLoader
         {
             public object[] parentValues;
             public App root;
