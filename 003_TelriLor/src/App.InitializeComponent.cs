@@ -47,10 +47,10 @@ namespace TelriLor
             menuColorConverter.FalseColor = buttonColor;
             this.Resources.Add("colorActiveBtn", menuColorConverter);
 
-            var menuColorConverter1 = new MenuColorConverter();
-            menuColorConverter1.TrueColor = activeButtonTextColor;
-            menuColorConverter1.FalseColor = buttonTextColor;
-            this.Resources.Add("colorActiveText", menuColorConverter1);
+            var menuTextColorConverter = new MenuColorConverter();
+            menuTextColorConverter.TrueColor = activeButtonTextColor;
+            menuTextColorConverter.FalseColor = buttonTextColor;
+            this.Resources.Add("colorActiveText", menuTextColorConverter);
 
             var labelStyle = new Style(typeof(Label));
             labelStyle.Setters.Add(new Setter { Property = Label.TextColorProperty, Value = lightTextColor });
@@ -67,49 +67,49 @@ namespace TelriLor
             ((Xamarin.Forms.Internals.IDataTemplate)drawerTemplate).LoadTemplate = drawerTemplateLoader.LoadDataTemplate;
             this.Resources.Add("MenuDrawer", drawerTemplate);
 
-            var picker = new Style(typeof(Picker));
-            picker.Setters.Add(new Setter { Property = Picker.TextColorProperty, Value = lightTextColor });
-            picker.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = textboxBackground });
-            this.Resources.Add("PickerStyle", picker);
+            var pickerStyle = new Style(typeof(Picker));
+            pickerStyle.Setters.Add(new Setter { Property = Picker.TextColorProperty, Value = lightTextColor });
+            pickerStyle.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = textboxBackground });
+            this.Resources.Add("PickerStyle", pickerStyle);
 
-            var label = new Style(typeof(Label));
-            label.Setters.Add(new Setter { Property = Label.TextColorProperty, Value = lightTextColor });
-            label.Setters.Add(new Setter { Property = Label.FontSizeProperty, Value = 20d });
-            label.Setters.Add(new Setter { Property = Label.FontAttributesProperty, Value = FontAttributes.Bold });
-            label.Setters.Add(new Setter { Property = Label.HorizontalTextAlignmentProperty, Value = TextAlignment.Center });
-            label.Setters.Add(new Setter { Property = View.MarginProperty, Value = new Thickness(0, 30) });
-            this.Resources.Add("TitleLabelStyle", label);
+            var titleLabelStyle = new Style(typeof(Label));
+            titleLabelStyle.Setters.Add(new Setter { Property = Label.TextColorProperty, Value = lightTextColor });
+            titleLabelStyle.Setters.Add(new Setter { Property = Label.FontSizeProperty, Value = 20d });
+            titleLabelStyle.Setters.Add(new Setter { Property = Label.FontAttributesProperty, Value = FontAttributes.Bold });
+            titleLabelStyle.Setters.Add(new Setter { Property = Label.HorizontalTextAlignmentProperty, Value = TextAlignment.Center });
+            titleLabelStyle.Setters.Add(new Setter { Property = View.MarginProperty, Value = new Thickness(0, 30) });
+            this.Resources.Add("TitleLabelStyle", titleLabelStyle);
 
-            var labelStyle2 = new Style(typeof(Label));
-            labelStyle2.Setters.Add(new Setter { Property = Label.TextColorProperty, Value = lightTextColor });
-            labelStyle2.Setters.Add(new Setter { Property = Label.FontSizeProperty, Value = 20d });
-            labelStyle2.Setters.Add(new Setter { Property = Label.FontAttributesProperty, Value = FontAttributes.Bold });
-            labelStyle2.Setters.Add(new Setter { Property = Label.HorizontalTextAlignmentProperty, Value = TextAlignment.Center });
-            labelStyle2.Setters.Add(new Setter { Property = View.MarginProperty, Value = new Thickness(0, 5) });
-            this.Resources.Add("LargeLabelStyle", labelStyle2);
+            var largeLabelStyle = new Style(typeof(Label));
+            largeLabelStyle.Setters.Add(new Setter { Property = Label.TextColorProperty, Value = lightTextColor });
+            largeLabelStyle.Setters.Add(new Setter { Property = Label.FontSizeProperty, Value = 20d });
+            largeLabelStyle.Setters.Add(new Setter { Property = Label.FontAttributesProperty, Value = FontAttributes.Bold });
+            largeLabelStyle.Setters.Add(new Setter { Property = Label.HorizontalTextAlignmentProperty, Value = TextAlignment.Center });
+            largeLabelStyle.Setters.Add(new Setter { Property = View.MarginProperty, Value = new Thickness(0, 5) });
+            this.Resources.Add("LargeLabelStyle", largeLabelStyle);
 
-            var labelStyle3 = new Style(typeof(Label));
-            labelStyle3.Setters.Add(new Setter { Property = Label.TextColorProperty, Value = lightTextColor });
-            labelStyle3.Setters.Add(new Setter { Property = Label.FontSizeProperty, Value = 12d });
-            labelStyle3.Setters.Add(new Setter { Property = Label.HorizontalTextAlignmentProperty, Value = TextAlignment.Center });
-            labelStyle3.Setters.Add(new Setter { Property = View.MarginProperty, Value = new Thickness(0, 5) });
-            this.Resources.Add("MediumLabelStyle", labelStyle3);
+            var mediumLabelStyle = new Style(typeof(Label));
+            mediumLabelStyle.Setters.Add(new Setter { Property = Label.TextColorProperty, Value = lightTextColor });
+            mediumLabelStyle.Setters.Add(new Setter { Property = Label.FontSizeProperty, Value = 12d });
+            mediumLabelStyle.Setters.Add(new Setter { Property = Label.HorizontalTextAlignmentProperty, Value = TextAlignment.Center });
+            mediumLabelStyle.Setters.Add(new Setter { Property = View.MarginProperty, Value = new Thickness(0, 5) });
+            this.Resources.Add("MediumLabelStyle", mediumLabelStyle);
 
-            var button1 = new Style(typeof(RadButton));
-            button1.Setters.Add(new Setter { Property = Button.TextColorProperty, Value = lightTextColor });
-            button1.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = darkThemeColor });
-            button1.Setters.Add(new Setter { Property = Button.FontSizeProperty, Value = 14d });
-            button1.Setters.Add(new Setter { Property = Button.FontAttributesProperty, Value = FontAttributes.Bold });
-            button1.Setters.Add(new Setter { Property = RadButton.VerticalContentAlignmentProperty, Value = TextAlignment.Center });
-            button1.Setters.Add(new Setter { Property = RadButton.HorizontalContentAlignmentProperty, Value = TextAlignment.Center });
-            button1.Setters.Add(new Setter { Property = VisualElement.HeightRequestProperty, Value = 48d });
+            var actionButtonStyle = new Style(typeof(RadButton));
+            actionButtonStyle.Setters.Add(new Setter { Property = Button.TextColorProperty, Value = lightTextColor });
+            actionButtonStyle.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = darkThemeColor });
+            actionButtonStyle.Setters.Add(new Setter { Property = Button.FontSizeProperty, Value = 14d });
+            actionButtonStyle.Setters.Add(new Setter { Property = Button.FontAttributesProperty, Value = FontAttributes.Bold });
+            actionButtonStyle.Setters.Add(new Setter { Property = RadButton.VerticalContentAlignmentProperty, Value = TextAlignment.Center });
+            actionButtonStyle.Setters.Add(new Setter { Property = RadButton.HorizontalContentAlignmentProperty, Value = TextAlignment.Center });
+            actionButtonStyle.Setters.Add(new Setter { Property = VisualElement.HeightRequestProperty, Value = 48d });
             var on = new On();
             on.Platform = new List<string>(1) { "UWP" };
             on.Value = "0,0,0,16";
             var onPlatform = new OnPlatform<Thickness>();
             onPlatform.Platforms.Add(on);
-            button1.Setters.Add(new Setter { Property = View.MarginProperty, Value = onPlatform });
-            this.Resources.Add("ActionButtonStyle", button1);
+            actionButtonStyle.Setters.Add(new Setter { Property = View.MarginProperty, Value = onPlatform });
+            this.Resources.Add("ActionButtonStyle", actionButtonStyle);
         }
     }
 }
