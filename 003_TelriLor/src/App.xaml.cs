@@ -429,7 +429,7 @@ namespace TelriLor
                 string props = "App::TrackError called";
                 if (prop != null)
                 {
-                    props = JsonConvert.SerializeObject((object)prop);
+                    props = JsonConvert.SerializeObject(prop);
                 }
 
                 string stack = (new StackTrace()).ToString();

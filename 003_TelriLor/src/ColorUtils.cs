@@ -12,7 +12,7 @@ namespace TelriLor
                 return Color.FromHex(col);
             }
 
-            return (Color)System.Drawing.Color.FromName(col);
+            return System.Drawing.Color.FromName(col);
         }
 
 

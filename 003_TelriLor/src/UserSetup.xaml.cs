@@ -149,7 +149,7 @@ namespace TelriLor
                         int sofar = newtix - n;
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            progress.Progress = (double)((double)sofar) / ((double)newtix);
+                            progress.Progress = (double)sofar / newtix;
                         });
                     }
                     while (n > 0);

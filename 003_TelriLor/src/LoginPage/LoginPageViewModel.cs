@@ -30,7 +30,7 @@ namespace TelriLor.LoginPage
         {
             ClearDataCommand = new Command(OnClearData);
             ShowSettingsCommand = new Command(OnShowSettings);
-            LoginCommand = new Command(new Action<object>(ExecuteLogin));
+            LoginCommand = new Command(ExecuteLogin);
             ResetPasswordCommand = new Command(SubmitPasswordReset);
 
             username = Settings.Get("Username", "").Result;
