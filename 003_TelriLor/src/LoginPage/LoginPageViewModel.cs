@@ -366,9 +366,9 @@ namespace TelriLor.LoginPage
             }
         }
 
-        private void ExecuteLogin(object obj)
+        private void ExecuteLogin(object parameter)
         {
-            LoginType login = (LoginType)obj;
+            LoginType login = (LoginType)parameter;
 
             if (login == LoginType.Normal)
                 Device.BeginInvokeOnMainThread(async () => { await Login(); });

@@ -37,9 +37,9 @@ namespace TelriLor
             }
 
             Routes = new List<string>();
-            foreach (var boundary in Polaris.TicketManager.Routes)
+            foreach (var route in Polaris.TicketManager.Routes)
             {
-                Routes.Add(boundary);
+                Routes.Add(route);
             }
             entryRoute.ItemsSource = Routes;
 

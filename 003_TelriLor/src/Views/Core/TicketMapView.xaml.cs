@@ -21,10 +21,10 @@ namespace TelriLor
 
             webView.RegisterAction(async data =>
             {
-                var obj = JObject.Parse(data);
-                if (obj != null && obj.Value<string>("type") == "navigation")
+                var json = JObject.Parse(data);
+                if (json != null && json.Value<string>("type") == "navigation")
                 {
-                    var result = obj["data"];
+                    var result = json["data"];
                     if(result != null)
                     {
                         var lat = result.Value<string>("latitude");
