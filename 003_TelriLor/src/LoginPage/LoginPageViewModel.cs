@@ -30,7 +30,7 @@ namespace TelriLor.LoginPage
         {
             ClearDataCommand = new Command(OnClearData);
             ShowSettingsCommand = new Command(OnShowSettings);
-            LoginCommand = new Command(new Action<object>(ExecuteLogin));
+            LoginCommand = new Command(ExecuteLogin);
             ResetPasswordCommand = new Command(SubmitPasswordReset);
 
             username = Settings.Get("Username", "").Result;
@@ -366,9 +366,9 @@ namespace TelriLor.LoginPage
             }
         }
 
-        private void ExecuteLogin(object obj)
+        private void ExecuteLogin(object parameter)
         {
-            LoginType login = (LoginType)obj;
+            LoginType login = (LoginType)parameter;
 
             if (login == LoginType.Normal)
                 Device.BeginInvokeOnMainThread(async () => { await Login(); });
