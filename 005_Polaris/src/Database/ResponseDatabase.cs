@@ -36,7 +36,7 @@ namespace Polaris.Database
         public async Task<IResponse> GetResponse(long id) {
             try {
                 await this.CreateTableIfNotExists();
-                return await db.Table<T>().Where(n => ((IResponse)n).ID == id).FirstOrDefaultAsync();
+                return await db.Table<T>().Where(n => n.ID == id).FirstOrDefaultAsync();
             } catch (Exception ex) {
                 Console.WriteLine(ex.Message);
             }

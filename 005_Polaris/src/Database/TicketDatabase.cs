@@ -30,7 +30,7 @@ namespace Polaris.Database {
         public async Task<ITicket> GetTicket(long id) {
             try {
                 await this.CreateTableIfNotExists();
-                return (ITicket)await db.Table<T>().Where(n => ((BaseTicket)n).ID == id).FirstOrDefaultAsync();
+                return await db.Table<T>().Where(n => n.ID == id).FirstOrDefaultAsync();
             } catch (Exception ex) {
                 Console.WriteLine(ex.Message);
             }
