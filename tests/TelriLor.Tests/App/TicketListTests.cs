@@ -49,7 +49,8 @@ namespace TelriLor.Tests
             string screen = app.Phone.WaitFor(s => s.Contains("=== TicketListPage: 7 Tickets ===") && s.Contains("FF 5001"));
             // priority 2 by due date, then priority 52; siblings (same number, other member) share their ticket's row
             Assert.Equal(new[] { "MU 2601010002 | XYZ01", "MU 2601010001 | ABC01", "MU 2601010008 | XYZ01", "FF 5001 | Check pedestal damage", "MU 2601010003 | ABC01" }, Rows(screen));
-            Assert.Contains("Row: MU 2601010002 | XYZ01 | WATER SERVICE REPAIR | " + DateTime.Now.ToString("MM/dd") + " | 410 ELGIN ST | NORMAL  (#C62828)", screen);
+            // its due date is the server's "now-3h"
+            Assert.Contains("Row: MU 2601010002 | XYZ01 | WATER SERVICE REPAIR | " + DateTime.Now.AddHours(-3).ToString("MM/dd") + " | 410 ELGIN ST | NORMAL  (#C62828)", screen);
             Assert.Contains("| 88 PRAIRIE ST | EMERGENCY  (#000000)", screen);
         }
 
